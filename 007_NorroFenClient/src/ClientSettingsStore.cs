@@ -1,0 +1,19 @@
+using System.Security.Cryptography;
+using NorroFen.Core.Api;
+
+namespace NorroFen.Client;
+
+public enum LoginSource
+{
+    DeviceToken,
+    Password
+}
+
+/// <summary>
+/// What the client opens first at startup.
+/// </summary>
+public enum StartupAction
+{
+    ShowSettings,
+    StartSession
+}
