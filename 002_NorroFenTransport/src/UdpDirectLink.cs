@@ -120,7 +120,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
             channel = await Handshake.PerformAsync(
                 kx,
                 cipher,
-                sendMessage: (data, c) =>
+                sendRaw: (data, c) =>
                 {
                     var datagram = UdpDatagram.Build(UdpDatagramType.Handshake, data);
                     // Each outgoing handshake message starts a new resender on the same token, so
@@ -129,7 +129,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
                     resendLoop = ResendLoopAsync(client, datagram, remote, options.HandshakeResendInterval, resendCts.Token);
                     return Task.CompletedTask;
                 },
-                receiveMessage: async c =>
+                receiveRaw: async c =>
                 {
                     while (true)
                     {
@@ -173,7 +173,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
                         }
                     }
                 },
-                prologue: nonce,
+                binding: nonce,
                 ct).ConfigureAwait(false);
         }
         catch

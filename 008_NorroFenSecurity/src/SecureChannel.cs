@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.Security.Cryptography;
 using System.Threading;
 using NorroFen.Core;
 
@@ -34,6 +35,58 @@ public sealed class SecureChannel
         _cipher = cipher;
     }
 
+    /// <summary>
+    /// Builds one frame: the header gets the next send sequence (counting up from 0) and is
+    /// authenticated as AAD.
+    /// </summary>
+    public byte[] Protect(ChannelType type, ReadOnlySpan<byte> payload)
+    {
+        Span<byte> header = stackalloc byte[1 + 8];
+        header[0] = (byte)type;
+        byte[] encrypted;
+        // The sequence is taken and used under one lock, so frames leave in sequence order.
+        lock (_sendLock)
+        {
+            BinaryPrimitives.WriteInt64BigEndian(header[1..], _sendSequence++);
+            encrypted = _cipher.Encrypt(_key, payload, header);
+        }
+
+        byte[] frame = new byte[header.Length + encrypted.Length];
+        header.CopyTo(frame);
+        encrypted.CopyTo(frame, header.Length);
+        return frame;
+    }
+
+    /// <summary>
+    /// Datagrams may arrive out of order: the sliding window accepts each sequence once. A forged,
+    /// short or replayed datagram gives false instead of an exception.
+    /// </summary>
+    public bool TryUnprotectDatagram(ReadOnlySpan<byte> frame, out ChannelType type, out byte[] payload)
+    {
+        type = default;
+        payload = [];
+        if (frame.Length < 1 + 8) return false;
+        try
+        {
+            // Decryption runs before the window update, so a forged frame does not consume a
+            // sequence slot.
+            payload = _cipher.Decrypt(_key, frame[(1 + 8)..], frame[..(1 + 8)]);
+        }
+        catch (Exception ex) when (ex is CryptographicException or ArgumentException)
+        {
+            return false;
+        }
+
+        if (!_datagramWindow.TryAccept(BinaryPrimitives.ReadInt64BigEndian(frame.Slice(1, 8))))
+        {
+            payload = [];
+            return false;
+        }
+
+        type = (ChannelType)frame[0];
+        return true;
+    }
+
     public (ChannelType Type, byte[] Payload) Unprotect(ReadOnlySpan<byte> frame)
     {
         // The header is 1 type byte plus an 8-byte big-endian sequence, and the whole 9 bytes are
@@ -47,21 +100,6 @@ public sealed class SecureChannel
         var header = frame.Slice(0, 1 + 8);
         ReadOnlySpan<byte> encrypted;
         byte[] payload;
-
-        if (typeByte == (byte)ChannelType.Datagram)
-        {
-            encrypted = frame.Slice(1 + 8);
-            // Decryption runs before the window update, so a forged frame throws without consuming
-            // a sequence slot.
-            payload = _cipher.Decrypt(_key, encrypted, header);
-            lock (_sendLock)
-            {
-                if (!_datagramWindow.TryAccept(sequence))
-                    throw new InvalidOperationException($"데이터그램 시퀀스 재전송/지연 거부(seq={sequence}).");
-            }
-
-            return ((ChannelType)typeByte, payload);
-        }
 
         ReadOnlySpan<byte> data = frame;
         encrypted = data[(1 + 8)..];
