@@ -19,5 +19,5 @@ public enum SignalKind { Offer, Answer, IceCandidate, RelayAllocate, Bye }
 /// Values are sent as channel identifiers. Existing numbers must stay fixed, and new channels take
 /// unused numbers.
 /// </summary>
-public enum ChannelType : byte { Control = 1, Screen = 2, Audio = 3, Input = 4, File = 5, Heartbeat = 6, Handshake = 7, Preview = 8, DirectSignal = 9, Clipboard = 10, Video = 11, SystemCommand = 12 }
+public enum ChannelType : byte { Control = 1, Screen = 2, Audio = 3, Input = 4, File = 5, Heartbeat = 6, Handshake = 7, Preview = 8, DirectSignal = 9, Clipboard = 10, Video = 11, SystemCommand = 12, Log = 13 }
 public enum InputEventType : byte { MouseMove = 1, MouseButton = 2, MouseWheel = 3, Key = 4, LockState = 5 }

@@ -694,7 +694,7 @@ public partial class MainWindow : Window
         var system = new MenuItem { Header = "시스템 명령", IsEnabled = selected };
         var restart = new MenuItem { Header = "재부팅…" };
         restart.Click += async (_, _) =>
-            await SendSystemCommandAsync(targets, Core.SystemAction.Restart);
+            await SendSystemCommandAsync(targets, Core.SystemAction.Reboot);
         var shutdown = new MenuItem { Header = "시스템 종료…" };
         shutdown.Click += async (_, _) =>
             await SendSystemCommandAsync(targets, Core.SystemAction.Shutdown);
@@ -789,7 +789,7 @@ public partial class MainWindow : Window
         if (authToken is null) return;
         var online = targets.Where(t => registeredSlots.Contains(t.Slot) && t.ListedOnline).ToList();
         if (online.Count == 0) return;
-        var verb = action == Core.SystemAction.Restart ? "재부팅" : "종료";
+        var verb = action == Core.SystemAction.Reboot ? "재부팅" : "종료";
         var which = online.Count == 1
             ? $"{online[0].Slot}번 '{online[0].DisplayName}'"
             : $"{string.Join(", ", online.Select(t => $"{t.Slot}번"))} ({online.Count}대)";

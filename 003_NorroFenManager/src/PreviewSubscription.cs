@@ -231,7 +231,7 @@ public sealed class PreviewSubscription : IAsyncDisposable
 
         // The ticket is disposed at scope exit, which covers every outcome of the wait below.
         using var ticket = _acceptor.Prepare();
-        await relay.SendAsync(ChannelType.PeerUpgrade, ticket.OfferPayload, ct).ConfigureAwait(false);
+        await relay.SendAsync(ChannelType.DirectSignal, ticket.OfferPayload, ct).ConfigureAwait(false);
         Log(PreviewDirectSignal.TryParseOffer(ticket.OfferPayload, out _, out _, out var offeredCandidates)
             ? $"직접 연결 제안 전송 (후보 {string.Join(", ", offeredCandidates)})"
             : "직접 연결 제안 전송");

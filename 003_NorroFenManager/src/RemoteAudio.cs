@@ -139,17 +139,17 @@ public sealed class RemoteAudio : IDisposable
             }
 
             // 멈춤 상태는 켜기 요청의 답장으로 치지 않는다 — 기다림을 끊지 않는다.
-            if (status.State == AudioState.Stopped)
+            if (status.State == AudioState.Off)
             {
-                // A Stopped reply does not cancel the 3 s timer, so an Agent that only says
-                // Stopped is still judged unsupported.
+                // An Off reply does not cancel the 3 s timer, so an Agent that only says
+                // Off is still judged unsupported.
                 return;
             }
 
             CancelTimeoutLocked();
             SetViewLocked(status.State switch
             {
-                AudioState.Streaming => RemoteAudioView.On,
+                AudioState.On => RemoteAudioView.On,
                 AudioState.NoDevice => RemoteAudioView.NoRemoteDevice,
                 _ => RemoteAudioView.RemoteFailed,
             });

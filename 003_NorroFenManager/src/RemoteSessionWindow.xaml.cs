@@ -273,7 +273,7 @@ public partial class RemoteSessionWindow : Window
 
         // 음성(PLAN.md 39): 연결은 제어권이 있는 창에서만 맺고, 장치는 전부 이벤트로 들어온다.
         _audio = new RemoteAudio(
-            payload => SendReliableAsync(ChannelType.ScreenControl, payload, CancellationToken.None),
+            payload => SendReliableAsync(ChannelType.Control, payload, CancellationToken.None),
             () => new OpusAudioSink(ManagerLog.Info),
             (delay, action) => new Timer(_ => action(), null, delay, Timeout.InfiniteTimeSpan),
             ManagerLog.Info);
@@ -283,7 +283,7 @@ public partial class RemoteSessionWindow : Window
 
         // 모니터 전환(PLAN.md 47): 제어 채널의 목록 프레임만 받는다.
         _displays = new RemoteDisplays(
-            payload => SendReliableAsync(ChannelType.ScreenControl, payload, CancellationToken.None),
+            payload => SendReliableAsync(ChannelType.Control, payload, CancellationToken.None),
             ManagerLog.Info);
         _displays.Changed += () => Dispatcher.BeginInvoke(UpdateDisplayButton);
         UpdateDisplayButton();
@@ -878,7 +878,7 @@ public partial class RemoteSessionWindow : Window
             sender != null &&
             (ReferenceEquals(sender, Volatile.Read(ref _link)) || ReferenceEquals(sender, Volatile.Read(ref _directLink)));
 
-        if (e.Channel == ChannelType.FileTransfer)
+        if (e.Channel == ChannelType.File)
         {
             _files?.OnFrame(e.Payload);
             return;
@@ -898,17 +898,14 @@ public partial class RemoteSessionWindow : Window
             HandleDirectSignal(e.Payload);
             return;
         }
-        if (e.Channel == ChannelType.ScreenControl)
+        if (e.Channel == ChannelType.Control)
         {
-            VideoBitrateNotice bitrate = default;
-            AudioStatus audioStatus = default;
-            ScreenWaitState waitState = default;
-            if (VideoBitrateNotice.TryParse(e.Payload.Span, ref bitrate))
+            if (VideoBitrateNotice.TryParse(e.Payload.Span, out _))
             {
                 _videoWorker.OnBitrateNotice(e.Payload, Volatile.Read(ref _generation));
                 return;
             }
-            if (AudioStatus.TryParse(e.Payload.Span, ref audioStatus))
+            if (AudioStatus.TryParse(e.Payload.Span, out var audioStatus))
             {
                 if (FromCurrentLink()) _audio.OnStatus(audioStatus);
                 return;
@@ -918,7 +915,7 @@ public partial class RemoteSessionWindow : Window
                 if (FromCurrentLink()) _displays.OnList(displays);
                 return;
             }
-            if (ScreenWaitNotice.TryParse(e.Payload.Span, ref waitState))
+            if (ScreenWaitNotice.TryParse(e.Payload.Span, out var waitState))
             {
                 OnScreenWait(waitState);
                 return;
@@ -933,8 +930,7 @@ public partial class RemoteSessionWindow : Window
             var stamp = Volatile.Read(ref _generation);
             if (FromCurrentLink())
             {
-                VideoFrame video = default;
-                if (VideoFrame.TryParse(e.Payload, ref video))
+                if (VideoFrame.TryParse(e.Payload, out var video))
                     _quality.OnVideoFrame(QualityNowUs(), video.PtsUs, e.Payload.Length, video.IsKeyFrame);
                 ClearScreenWaitOnFrame();
                 _videoWorker.Enqueue(e.Payload, stamp);
@@ -967,7 +963,7 @@ public partial class RemoteSessionWindow : Window
 
     private void OnScreenWait(ScreenWaitState state)
     {
-        if (state == ScreenWaitState.Waiting)
+        if (state == ScreenWaitState.WaitingForScreen)
         {
             Volatile.Write(ref _screenWaitShown, 1);
             ManagerLog.Warn($"[화면] {Slot}번 원격 PC 가 첫 화면을 보내지 못한다 — 모니터 절전 의심, Agent 가 화면을 깨우는 중");
@@ -978,7 +974,7 @@ public partial class RemoteSessionWindow : Window
             });
             return;
         }
-        if (state == ScreenWaitState.None && Interlocked.Exchange(ref _screenWaitShown, 0) == 1)
+        if (state == ScreenWaitState.Ready && Interlocked.Exchange(ref _screenWaitShown, 0) == 1)
         {
             ManagerLog.Info($"[화면] {Slot}번 원격 PC 화면이 깨어났다");
             Dispatcher.BeginInvoke(HideScreenWaitNote);
@@ -1019,7 +1015,7 @@ public partial class RemoteSessionWindow : Window
         if (active)
         {
             _pingMeter.OnSent();
-            _ = SendActiveAsync(ChannelType.ScreenControl, LatencyProbe.Create(Stopwatch.GetTimestamp()));
+            _ = SendActiveAsync(ChannelType.Control, LatencyProbe.Create(Stopwatch.GetTimestamp()));
         }
 
         var toolTip = active ? _statsToolTip + " · " + VideoModeText() : _statsToolTip;
@@ -1188,7 +1184,7 @@ public partial class RemoteSessionWindow : Window
     {
         // Decoder control meant for an older video session is not sent on the current link.
         if (_videoWorker.ActiveStamp != Volatile.Read(ref _generation)) return;
-        _ = SendActiveAsync(ChannelType.ScreenControl, payload).ContinueWith(
+        _ = SendActiveAsync(ChannelType.Control, payload).ContinueWith(
             t => ManagerLog.Warn($"[영상] {Slot}번 제어 메시지를 보내지 못했다: {t.Exception?.GetBaseException().Message}"),
             CancellationToken.None,
             TaskContinuationOptions.OnlyOnFaulted,
@@ -1293,7 +1289,7 @@ public partial class RemoteSessionWindow : Window
         if (hint == _lastViewport && !refreshDue) return;
         _lastViewport = hint;
         _lastViewportSent = DateTime.UtcNow;
-        _ = SendActiveAsync(ChannelType.ScreenControl, hint.Serialize());
+        _ = SendActiveAsync(ChannelType.Control, hint.Serialize());
     }
 
     private void HandleDirectSignal(ReadOnlyMemory<byte> payload)
@@ -1840,7 +1836,7 @@ public partial class RemoteSessionWindow : Window
     }
 
     private Task SendFileAsync(ReadOnlyMemory<byte> payload, CancellationToken ct) =>
-        SendReliableAsync(ChannelType.FileTransfer, payload, ct);
+        SendReliableAsync(ChannelType.File, payload, ct);
 
     private Task SendClipAsync(ReadOnlyMemory<byte> payload, CancellationToken ct) =>
         SendReliableAsync(ChannelType.Clipboard, payload, ct);

@@ -13,7 +13,7 @@ public sealed class SessionUpgrade
     /// <summary>
     /// 이 쪽 송신 모드.
     /// </summary>
-    public ConnectMode Mode { get; private set; } = ConnectMode.Tcp;
+    public ConnectMode Mode { get; private set; } = ConnectMode.Relay;
 
     /// <summary>
     /// 업그레이드 상태를 만든다.
@@ -36,14 +36,14 @@ public sealed class SessionUpgrade
     /// </summary>
     public async Task OnCandidatesAsync(string nonce, IReadOnlyList<string> endpoints)
     {
-        // Once Direct, new candidates are ignored until OnDirectClosed drops back to Tcp.
+        // Once Direct, new candidates are ignored until OnDirectClosed drops back to Relay.
         if (Mode == ConnectMode.Direct)
         {
             return;
         }
         var ok = await _connect(nonce, endpoints).ConfigureAwait(false);
-        // A failed attempt falls to Tcp even from Punch.
-        Set(ok ? ConnectMode.Direct : ConnectMode.Tcp);
+        // A failed attempt falls to Relay even from Punch.
+        Set(ok ? ConnectMode.Direct : ConnectMode.Relay);
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class SessionUpgrade
     {
         if (Mode == ConnectMode.Direct)
         {
-            Set(ConnectMode.Tcp);
+            Set(ConnectMode.Relay);
         }
     }
 
@@ -77,15 +77,15 @@ public sealed class SessionUpgrade
     {
         if (Mode == ConnectMode.Punch)
         {
-            Set(ConnectMode.Tcp);
+            Set(ConnectMode.Relay);
         }
     }
 
     private void Set(ConnectMode m)
     {
-        // Repeating Direct or Punch is swallowed, but Tcp always reports again, so a failed
-        // candidate attempt is announced even when already on Tcp.
-        if (Mode == m && m != ConnectMode.Tcp)
+        // Repeating Direct or Punch is swallowed, but Relay always reports again, so a failed
+        // candidate attempt is announced even when already on Relay.
+        if (Mode == m && m != ConnectMode.Relay)
         {
             return;
         }

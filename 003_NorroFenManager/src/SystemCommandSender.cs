@@ -27,21 +27,21 @@ public static class SystemCommandSender
         // payloads are ignored.
         link.FrameReceived += (_, e) =>
         {
-            if (e.Channel != ChannelType.SystemControl) return;
+            if (e.Channel != ChannelType.SystemCommand) return;
             if (!SystemCommandReply.TryParse(e.Payload.Span, out var reply)) return;
             // TrySetResult keeps the first matching reply and ignores later duplicates.
             if (reply.Action == action) replied.TrySetResult(reply.Result);
         };
         // The frame handler is attached before connecting so a fast reply cannot arrive unheard.
         await link.ConnectAsync(PeerRole.Manager, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Absolute, cancellationToken).ConfigureAwait(false);
-        await link.SendAsync(ChannelType.SystemControl,
+        await link.SendAsync(ChannelType.SystemCommand,
             new SystemCommand(action).Serialize(), cancellationToken).ConfigureAwait(false);
         try
         {
             // Cancellation is not caught here and propagates; only the timeout becomes NoReply.
             var result = await replied.Task.WaitAsync(replyWait ?? ReplyWait, cancellationToken).ConfigureAwait(false);
-            // Any result other than Success counts as Failed.
-            return result == SystemCommandResult.Success ? SystemCommandOutcome.Applied : SystemCommandOutcome.Failed;
+            // Any result other than Accepted counts as Failed.
+            return result == SystemCommandResult.Accepted ? SystemCommandOutcome.Applied : SystemCommandOutcome.Failed;
         }
         catch (TimeoutException)
         {
