@@ -608,7 +608,7 @@ sealed class VideoReceiver : IDisposable
             RequestKeyFrameNow("디코드 실패(BadData)");
             return;
         }
-        catch (VideoDecodeException ex) when (ex.Failure == VideoDecodeFailure.HardwareUnavailable)
+        catch (VideoDecodeException ex) when (ex.Failure == VideoDecodeFailure.HardwareFailed)
         {
             // The hardware decoder cannot handle this stream — switch to software.
             _log($"하드웨어 디코더가 이 영상을 못 풀어 소프트웨어로 바꾼다: {ex.Message}");

@@ -125,7 +125,7 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
 
                 using var output1 = output.QueryInterface<IDxgiOutput1>();
                 duplication = output1.DuplicateOutput(device);
-                OutputDuplicationDescription description = duplication.Description;
+                OutduplDescription description = duplication.Description;
                 ModeDescription mode = description.ModeDescription;
 
                 WinApiRect bounds = output.Description.DesktopCoordinates;
@@ -760,6 +760,7 @@ sealed partial class GpuVideoPipeline
         private readonly IMFMediaEventGenerator _generator;
         private readonly Action<MediaEventTypes> _onEvent;
 
+        private readonly object _gate = new();
         private volatile bool _stopped;
 
         public EventPump(IMFMediaEventGenerator generator, Action<MediaEventTypes> onEvent)
@@ -778,22 +779,36 @@ sealed partial class GpuVideoPipeline
 
         public Result Invoke(IMFAsyncResult asyncResult)
         {
-            // After a stop, late callbacks do nothing and do not queue another request.
-            if (_stopped) return Result.Ok;
-            try
+            // The gate keeps Stop from releasing the generator while a callback is using it.
+            lock (_gate)
             {
-                using (IMFMediaEvent mediaEvent = _generator.EndGetEvent(asyncResult))
+                // After a stop, late callbacks do nothing and do not queue another request.
+                if (_stopped) return Result.Ok;
+                try
                 {
-                    _onEvent(mediaEvent.EventType);
-                    // 멈춘 뒤에는 다음 사건을 다시 청하지 않는다
-                    if (!_stopped) _generator.BeginGetEvent(this, null);
+                    using (IMFMediaEvent mediaEvent = _generator.EndGetEvent(asyncResult))
+                    {
+                        _onEvent(mediaEvent.EventType);
+                        // 멈춘 뒤에는 다음 사건을 다시 청하지 않는다
+                        if (!_stopped) _generator.BeginGetEvent(this, null);
+                    }
+                }
+                catch (Exception)
+                {
+                    // 끄기 중의 예외는 바깥 호출자에게 닿지 않게 삼킨다
                 }
             }
-            catch (Exception)
-            {
-                // 끄기 중의 예외는 바깥 호출자에게 닿지 않게 삼킨다
-            }
             return Result.Ok;
+        }
+
+        /// <summary>사건 받기를 멈추고 사건 생성기를 놓는다.</summary>
+        public void Stop()
+        {
+            lock (_gate)
+            {
+                _stopped = true;
+                _generator.Dispose();
+            }
         }
     }
 }
