@@ -13,7 +13,7 @@ public enum SystemCommandResult : byte { Accepted, Failed }
 public enum SystemAction : byte { Reboot = 1, Shutdown = 2 }
 public enum ScreenWaitState : byte { Ready, WaitingForScreen }
 public enum PeerRole { Host, Console }
-public enum ConnectMode { None, Direct, Punch, Relay }
+public enum ConnectMode { None, Direct, Punch, Relay, Lan }
 public enum SignalKind { Offer, Answer, IceCandidate, RelayAllocate, Bye }
 /// <summary>
 /// Values are sent as channel identifiers. Existing numbers must stay fixed, and new channels take

@@ -13,9 +13,9 @@ public sealed class ConnectionStrategy
     public ConnectMode NextAttempt(ConnectMode current) => current switch
     {
         ConnectMode.Lan => ConnectMode.Direct,
-        ConnectMode.Direct => ConnectMode.P2P,
-        ConnectMode.P2P => ConnectMode.Relay,
-        ConnectMode.Relay => UpgradeRelayToP2P ? ConnectMode.P2P : ConnectMode.Relay,
+        ConnectMode.Direct => ConnectMode.Punch,
+        ConnectMode.Punch => ConnectMode.Relay,
+        ConnectMode.Relay => UpgradeRelayToP2P ? ConnectMode.Punch : ConnectMode.Relay,
         _ => ConnectMode.Relay,
     };
 

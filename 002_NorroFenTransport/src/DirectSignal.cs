@@ -52,9 +52,9 @@ public static class DirectSignal
     /// </summary>
     public static bool IsSwitchFrame(ChannelType channel, ReadOnlySpan<byte> payload)
     {
-        // Direct-path frames travel under the Clipboard channel type, so any other channel is
+        // Direct-path frames travel under the DirectSignal channel type, so any other channel is
         // rejected before decoding.
-        if (channel != ChannelType.Clipboard) return false;
+        if (channel != ChannelType.DirectSignal) return false;
         string json;
         try { json = Encoding.UTF8.GetString(payload); }
         catch (Exception) { return false; }

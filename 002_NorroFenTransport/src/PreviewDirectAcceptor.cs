@@ -172,7 +172,7 @@ public sealed class PreviewDirectAcceptor : IAsyncDisposable
                 port,
                 description: PortMapDescription,
                 lifetimeSeconds: PortMapLifetimeSeconds,
-                timeout: PortMapTimeout,
+                mapTimeout: PortMapTimeout,
                 ct).ConfigureAwait(false);
 
             if (acquired is null)

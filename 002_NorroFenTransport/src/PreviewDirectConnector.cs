@@ -65,7 +65,7 @@ public static class PreviewDirectConnector
     {
         ArgumentNullException.ThrowIfNull(link);
         return link.SendAsync(
-            NorroFen.Core.ChannelType.PreviewDataChannel,
+            NorroFen.Core.ChannelType.Preview,
             PreviewDirectSignal.HelloPayload(),
             cancellationToken);
     }

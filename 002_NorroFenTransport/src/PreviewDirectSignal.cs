@@ -99,7 +99,7 @@ public static class PreviewDirectSignal
     public static bool IsHello(ChannelType channel, ReadOnlySpan<byte> payload)
     {
         // A hello on any other channel is ignored, matching the channel SendHelloAsync uses.
-        if (channel != ChannelType.PreviewDataChannel) return false;
+        if (channel != ChannelType.Preview) return false;
 
         try
         {

@@ -1,65 +1,96 @@
-using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
 
 namespace NorroFen.Transport;
 
-/// <summary>No external-mapping capability was negotiated; the probe always reports nothing.</summary>
-public sealed class NullTcpReflexiveProbe : ITcpReflexiveProbe
+/// <summary>
+/// 반사 서버(Reflector) 질의의 TCP 경로. 펀칭에 쓸 로컬 포트에서 접속해
+/// 서버가 본 공인 IP:포트를 돌려받는다. 짧은 타임아웃으로 시동을 잡지 않는다.
+/// </summary>
+public static class TcpReflexiveProbe
 {
-    public static NullTcpReflexiveProbe Instance { get; } = new();
-    private NullTcpReflexiveProbe() { }
-    /// <summary>
-    /// Completes synchronously with null, so callers fall back to local and public candidates only.
-    /// </summary>
-    public Task<string?> QueryAsync(int localPort, TimeSpan timeout, CancellationToken ct) => Task.FromResult<string?>(null);
-}
-
-/// <summary>Uses the signaling endpoint to observe the externally mapped endpoint of a local TCP port.</summary>
-public sealed class ServerTcpReflexiveProbe : ITcpReflexiveProbe
-{
-    private readonly Uri _signalingUrl;
-    public ServerTcpReflexiveProbe(Uri signalingUrl)
+    public static Task<string?> QueryAsync(
+        Uri signalingUrl,
+        int localPort,
+        TimeSpan timeout,
+        CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(signalingUrl);
-        _signalingUrl = signalingUrl;
+
+        (string host, int port) = ReflectorProtocol.FromSignalingUrl(signalingUrl);
+
+        return QueryAsync(host, port, localPort, timeout, ct);
     }
-    public Task<string?> QueryAsync(int localPort, TimeSpan timeout, CancellationToken ct)
-        => TcpReflexiveProbe.QueryAsync(_signalingUrl, localPort, timeout, ct);
-}
 
-/// <summary>
-/// Picks up to <see cref="MaxTargets"/> public IPv4 candidates as simultaneous-connect targets.
-/// </summary>
-public static class TcpPunchTargets
-{
-    public const int MaxTargets = 4;
-
-    public static IReadOnlyList<System.Net.IPEndPoint> FromPublicCandidates(IReadOnlyList<string> endpoints)
+    /// <summary>성공하면 반사 IP:포트 문자열, 실패/타임아웃/취소면 null.</summary>
+    public static async Task<string?> QueryAsync(
+        string host,
+        int port,
+        int localPort,
+        TimeSpan timeout,
+        CancellationToken ct)
     {
-        ArgumentNullException.ThrowIfNull(endpoints);
-        var targets = new List<System.Net.IPEndPoint>();
-        foreach (var candidate in endpoints)
+        using CancellationTokenSource budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
+
+        budget.CancelAfter(timeout);
+
+        try
         {
-            // Unparseable, private, loopback and non-IPv4 entries are skipped silently. Input
-            // order sets priority, so the first four public entries win.
-            if (!UdpSockets.TryParseEndpoint(candidate, out var endpoint) || !IsPublic(endpoint.Address)) continue;
-            targets.Add(endpoint);
-            // Stops at the cap, so an empty or all-private list yields an empty result rather than
-            // null.
-            if (targets.Count == MaxTargets) break;
-        }
-        return targets;
-    }
+            // A literal IP skips DNS; a host name is resolved within the same time budget.
+            IPAddress[] addresses = IPAddress.TryParse(host, out IPAddress? literal)
+                ? [literal]
+                : await Dns.GetHostAddressesAsync(host, budget.Token).ConfigureAwait(false);
 
-    private static bool IsPublic(IPAddress ip)
-    {
-        if (IPAddress.IsLoopback(ip) || ip.AddressFamily != AddressFamily.InterNetwork) return false;
-        var b = ip.GetAddressBytes();
-        if (b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) ||
-            (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254) || (b[0] == 100 && b[1] >= 64 && b[1] <= 127))
-            return false;
-        return true;
+            // Only IPv4 is used, since the punch sockets are bound as IPv4.
+            IPAddress? target = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+
+            if(target == null)
+                return null; // 현 릴리스는 IPv4만
+
+            using Socket? socket = TcpPuncher.NewBoundSocket(localPort, AddressFamily.InterNetwork);
+
+            if(socket == null)
+                return null; // 바인딩 실패
+
+            // The connection leaves from the punching port, so the address the reflector sees is
+            // the mapping that punching will use.
+            await socket.ConnectAsync(new IPEndPoint(target, port), budget.Token).ConfigureAwait(false);
+
+            using var stream = new NetworkStream(socket, ownsSocket: false);
+            // A random 8-byte txid lets the reply be matched to this request.
+            byte[] txid = System.Security.Cryptography.RandomNumberGenerator.GetBytes(8);
+
+            await stream.WriteAsync(ReflectorProtocol.BuildRequest(txid), budget.Token).ConfigureAwait(false);
+
+            var buf = new byte[64];
+            int got = 0;
+
+            // 다른 요청의 응답은 txid로 거른다.
+            while(got < buf.Length)
+            {
+                // TCP can split the reply, so bytes are gathered and parsing is retried after each
+                // read until 64 bytes or end of stream.
+                int n = await stream.ReadAsync(buf.AsMemory(got), budget.Token).ConfigureAwait(false);
+
+                if(n == 0)
+                    break;
+
+                got += n;
+
+                if(ReflectorProtocol.TryParseResponse(buf.AsSpan(0, got), out byte[] tx, out IPEndPoint mapped)
+                    && tx.AsSpan().SequenceEqual(txid))
+                {
+                    return mapped.ToString();
+                }
+            }
+
+            return null;
+        }
+        catch(Exception)
+        {
+            // Every failure, timeout or cancellation gives null, so startup goes on without the
+            // reflexive address.
+            return null; // 시동을 잡지 않는다
+        }
     }
 }

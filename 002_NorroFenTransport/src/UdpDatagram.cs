@@ -28,9 +28,9 @@ public static class UdpDatagram
 
         var t = (UdpDatagramType)datagram[0];
 
-        // Only values from Handshake to Ack count as valid, so the enum members have to stay
+        // Only values from Probe to Ack count as valid, so the enum members have to stay
         // contiguous in that range.
-        if(t is < UdpDatagramType.Handshake or > UdpDatagramType.Ack)
+        if(t is < UdpDatagramType.Probe or > UdpDatagramType.Ack)
             return false;
 
         type = t;

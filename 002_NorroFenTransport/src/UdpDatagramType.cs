@@ -12,4 +12,5 @@ public enum UdpDatagramType : byte
     ProbeAck = 2,
     Handshake = 3,
     Data = 4,
+    Ack = 5,
 }

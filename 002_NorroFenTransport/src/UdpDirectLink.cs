@@ -79,7 +79,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
 
     public bool IsConnected => Volatile.Read(ref _closing) == 0 && Volatile.Read(ref _disposed) == 0;
 
-    public ConnectMode Mode => ConnectMode.DirectUdp;
+    public ConnectMode Mode => ConnectMode.Punch;
 
     public IPEndPoint RemoteEndPoint => _remote;
 
@@ -386,7 +386,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
         }
 
         // Keepalives count as liveness but are not passed to subscribers.
-        if (channel == ChannelType.Keepalive)
+        if (channel == ChannelType.Heartbeat)
         {
             return;
         }
@@ -437,7 +437,7 @@ public sealed class UdpDirectLink : IDirectLink, IAsyncDisposable
                     {
                         // Cancellation and disposal exceptions from this send fall to the outer
                         // catch and end the heartbeat loop quietly.
-                        await SendAsync(ChannelType.Keepalive, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
+                        await SendAsync(ChannelType.Heartbeat, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
                     }
                     catch (SocketException)
                     {
