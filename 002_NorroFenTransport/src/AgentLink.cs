@@ -123,7 +123,7 @@ public sealed partial class AgentLink : IAsyncDisposable
         // streams.
         while (true)
         {
-            var (bytes, messageType) = await ReceiveMessageAsync(token).ConfigureAwait(false);
+            var (bytes, messageType) = await ReceiveMessageAsync(_socket, token).ConfigureAwait(false);
             if (messageType == WebSocketMessageType.Close)
                 throw new SignalingException("서버가 등록 전에 연결을 닫았습니다.");
             if (messageType != WebSocketMessageType.Text)
@@ -210,7 +210,7 @@ public sealed partial class AgentLink : IAsyncDisposable
             var handled = Stopwatch.GetTimestamp();
             while (!cancellationToken.IsCancellationRequested && _socket.State == WebSocketState.Open)
             {
-                var (bytes, messageType) = await ReceiveMessageAsync(cancellationToken).ConfigureAwait(false);
+                var (bytes, messageType) = await ReceiveMessageAsync(_socket, cancellationToken).ConfigureAwait(false);
 
                 if (messageType == WebSocketMessageType.Close)
                     break;
@@ -413,7 +413,7 @@ public sealed partial class AgentLink : IAsyncDisposable
         }
     }
 
-    private async Task<(byte[] bytes, WebSocketMessageType type)> ReceiveMessageAsync(CancellationToken cancellationToken)
+    internal static async Task<(byte[] bytes, WebSocketMessageType type)> ReceiveMessageAsync(WebSocket socket, CancellationToken cancellationToken)
     {
         using var ms = new MemoryStream();
         // A new 64 KiB buffer is allocated per call. Fragments accumulate until EndOfMessage, so
@@ -422,7 +422,7 @@ public sealed partial class AgentLink : IAsyncDisposable
         WebSocketReceiveResult result;
         do
         {
-            result = await _socket.ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            result = await socket.ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
             // A close frame returns an empty array and drops any fragments already gathered.
             if (result.MessageType == WebSocketMessageType.Close)
                 return (Array.Empty<byte>(), WebSocketMessageType.Close);
@@ -443,9 +443,9 @@ public sealed partial class AgentLink : IAsyncDisposable
         string appVersion,
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? caps = null);
 
-    private sealed record SignalStatus(string Status, string Message, int? StreamId, bool? Support = null);
+    internal sealed record SignalStatus(string Status, string Message, int? StreamId, bool? Support = null);
 
-    private static SignalStatus? ParseStatus(byte[] bytes)
+    internal static SignalStatus? ParseStatus(byte[] bytes)
     {
         try
         {

@@ -24,8 +24,8 @@ public static class AgentLogOverPreview
         {
             if (e.Channel == ChannelType.Log) fetcher.TryComplete(e.Payload.Span);
         };
-        // Terminal mode sets up only the tunnel; the agent reply is read from the Log channel.
-        await link.ConnectAsync(PeerRole.Viewer, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Terminal, cancellationToken).ConfigureAwait(false);
+        // Preview mode sets up only the tunnel; the agent reply is read from the Log channel.
+        await link.ConnectAsync(PeerRole.Console, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Preview, cancellationToken).ConfigureAwait(false);
         // Replies are capped at 4 MiB (4,194,304 bytes).
         return await fetcher.FetchAsync(daysAgo, 4 * 1024 * 1024, replyWait ?? AgentLogFetcher.DefaultTimeout, cancellationToken).ConfigureAwait(false);
     }

@@ -116,7 +116,7 @@ public sealed class PreviewSubscription : IAsyncDisposable
         try
         {
             await link.ConnectAsync(
-                    PeerRole.Viewer, slot, authToken, linkMode: LinkMode.Preview,
+                    PeerRole.Console, slot, authToken, linkMode: LinkMode.Preview,
                     appVersion: UpdateService.ResolveAppVersion(), cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -537,7 +537,7 @@ public partial class RemoteSessionWindow : Window
             try
             {
                 await link.ConnectAsync(
-                    PeerRole.Manager,
+                    PeerRole.Console,
                     Slot,
                     await _authToken.GetAsync(default),
                     null,

@@ -33,7 +33,7 @@ public static class SystemCommandSender
             if (reply.Action == action) replied.TrySetResult(reply.Result);
         };
         // The frame handler is attached before connecting so a fast reply cannot arrive unheard.
-        await link.ConnectAsync(PeerRole.Manager, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Absolute, cancellationToken).ConfigureAwait(false);
+        await link.ConnectAsync(PeerRole.Console, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Control, cancellationToken).ConfigureAwait(false);
         await link.SendAsync(ChannelType.SystemControl,
             new SystemCommand(action).Serialize(), cancellationToken).ConfigureAwait(false);
         try

@@ -1,5 +1,6 @@
-// Stand-in for the signaling server, which cannot be had here: it carries the reflector that the
-// address probes ask (Reflector.cs). It listens on loopback only. Tests start it in-process with
+// Stand-in for the signaling server, which cannot be had here: it carries the relay between a
+// slot's host and its managers (Relay.cs) and the reflector that the address probes ask
+// (Reflector.cs). It listens on loopback only. Tests start it in-process with
 // StartAsync (port 0 takes free ports); Program.cs runs it on its own.
 using System.Net;
 using Microsoft.AspNetCore.Builder;
@@ -34,6 +35,7 @@ public sealed class SignalingServer : IAsyncDisposable
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         app.UseWebSockets();
+        app.Run(new Relay(app.Lifetime.ApplicationStopping).HandleAsync);
         await app.StartAsync();
         return new SignalingServer(app, reflector);
     }

@@ -12,9 +12,9 @@ namespace NorroFen.Tests;
 
 public class DirectPathTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-    private static readonly EcdhKeyExchange Kx = new();
-    private static readonly AesGcmCipher Cipher = new();
+    internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    internal static readonly EcdhKeyExchange Kx = new();
+    internal static readonly AesGcmCipher Cipher = new();
 
     private sealed class FixedAddresses(params string[] ips) : ILocalAddressSource
     {
