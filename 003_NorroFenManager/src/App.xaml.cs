@@ -126,7 +126,7 @@ public partial class App : Application
         // Only now may closing the last window end the app.
         ShutdownMode = ShutdownMode.OnLastWindowClose;
 
-        // Only a Registered outcome with an ID is kept alive by heartbeats; Disabled or a quiet
+        // Only a Registered outcome with an ID is kept alive by heartbeats; Unsupported or a quiet
         // Failed outcome runs without a keeper.
         if (login.Outcome == NorroFen.Client.ManagerLoginStartOutcome.Registered && login.LoginId is not null)
         {
@@ -238,7 +238,7 @@ public partial class App : Application
         var machineName = Environment.MachineName;
         var version = NorroFen.Client.UpdateService.ResolveAppVersion();
         var result = await client.StartAsync(machineName, version, false);
-        if (result.Outcome == NorroFen.Client.ManagerLoginStartOutcome.OverLimit)
+        if (result.Outcome == NorroFen.Client.ManagerLoginStartOutcome.LimitReached)
         {
             var answer = AppDialog.Show(null,
                 NorroFen.Client.ManagerLoginPolicy.LimitPrompt(result, TimeZoneInfo.Local),
@@ -252,7 +252,7 @@ public partial class App : Application
         switch (result.Outcome)
         {
             case NorroFen.Client.ManagerLoginStartOutcome.Registered:
-            case NorroFen.Client.ManagerLoginStartOutcome.Disabled:
+            case NorroFen.Client.ManagerLoginStartOutcome.Unsupported:
                 return result;
             case NorroFen.Client.ManagerLoginStartOutcome.Failed:
                 // A quiet Failed result is returned instead of null so the caller can tell a

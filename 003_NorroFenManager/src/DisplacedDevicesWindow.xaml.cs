@@ -214,7 +214,7 @@ public partial class DisplacedDevicesWindow : Window
                 problem = result switch
                 {
                     AssignResult.Assigned => null,
-                    AssignResult.Conflict => "이미 다른 PC 가 쓰는 자리입니다.",
+                    AssignResult.Occupied => "이미 다른 PC 가 쓰는 자리입니다.",
                     AssignResult.NotFound => "이미 배정되었거나 삭제된 PC 입니다.",
                     AssignResult.SlotOutOfRange => "허용 대수 밖의 자리입니다.",
                     _ => "배정하지 못했습니다. 잠시 뒤 다시 시도하세요.",
@@ -236,7 +236,7 @@ public partial class DisplacedDevicesWindow : Window
                 ShowMessage(problem);
             }
             // Reloads even after a failure, because the server list may have changed, for example
-            // on a Conflict or NotFound.
+            // on an Occupied or NotFound.
             await ReloadAsync();
         }
         finally

@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         {
             ConnectFailureKind.HostUnavailable =>
                 "호스트가 대기 중이 아닙니다. 피제어 PC에서 '대기 시작' 을 눌렀는지 확인해 주세요.",
-            ConnectFailureKind.SessionDropped => "연결이 끊겼습니다. 잠시 후 다시 시도해 주세요.",
+            ConnectFailureKind.ConnectionLost => "연결이 끊겼습니다. 잠시 후 다시 시도해 주세요.",
             _ => $"오류: {ex.Message}"
         }
     };

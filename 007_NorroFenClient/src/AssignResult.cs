@@ -1,15 +1,13 @@
-using NorroFen.Core.Api;
-
 namespace NorroFen.Client;
 
 /// <summary>
-/// Result of assigning a slot; OutOfRange is separate from NotFound.
+/// Result of assigning a slot; SlotOutOfRange is separate from NotFound.
 /// </summary>
 public enum AssignResult
 {
     Assigned,
     NotFound,
     Occupied,
-    OutOfRange,
+    SlotOutOfRange,
     Failed
 }

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using NorroFen.Core.Api;
 
 namespace NorroFen.Client;
 

@@ -1,5 +1,6 @@
 using System.Net.Http;
-using NorroFen.Core.Api;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 
 namespace NorroFen.Client;
 
@@ -20,7 +21,25 @@ public interface ISlotClaimer
 
 public enum ConnectFailureKind
 {
-    PeerOffline,
+    HostUnavailable,
     ConnectionLost,
     Other
+}
+
+/// <summary>Sorts a failed connect by what the user can do about it.</summary>
+public static class ConnectFailure
+{
+    /// <summary>
+    /// A refused or timed-out attempt means the host is not there or not waiting; a link that
+    /// broke or closed underway is lost; anything else is Other.
+    /// </summary>
+    public static ConnectFailureKind Classify(Exception exception) => exception switch
+    {
+        TimeoutException or SocketException
+        {
+            SocketErrorCode: SocketError.ConnectionRefused or SocketError.HostUnreachable or SocketError.TimedOut
+        } => ConnectFailureKind.HostUnavailable,
+        WebSocketException or SocketException or IOException => ConnectFailureKind.ConnectionLost,
+        _ => ConnectFailureKind.Other,
+    };
 }

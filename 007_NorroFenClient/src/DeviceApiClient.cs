@@ -65,14 +65,14 @@ public sealed class DeviceApiClient : IDisposable, ISlotClaimer, IMachineStatusR
         }
         if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
         {
-            var conflict = await response.Content.ReadFromJsonAsync<ConflictBody>(JsonOptions, cancellationToken).ConfigureAwait(false);
+            var conflict = await ReadBodyAsync<ConflictBody>(response, cancellationToken).ConfigureAwait(false);
             // Reason is compared exactly to "online"; a missing body, missing reason or any other
             // text yields false for the second flag.
             return ClaimResult.Conflicted(conflict?.OccupiedBy, conflict?.Reason == "online");
         }
-        // Any non-success status other than 409 lands here; if the body has no Error field, the
-        // message carries the numeric status, e.g. 503 gives "(503)".
-        var error = await response.Content.ReadFromJsonAsync<ErrorBody>(JsonOptions, cancellationToken).ConfigureAwait(false);
+        // Any non-success status other than 409 lands here; if the body is empty, not JSON or has
+        // no Error field, the message carries the numeric status, e.g. 503 gives "(503)".
+        var error = await ReadBodyAsync<ErrorBody>(response, cancellationToken).ConfigureAwait(false);
         return ClaimResult.Failure(error?.Error ?? $"슬롯 점유 실패({(int)response.StatusCode})");
     }
 
@@ -198,7 +198,7 @@ public sealed class DeviceApiClient : IDisposable, ISlotClaimer, IMachineStatusR
 
     /// <summary>
     /// 대기 중인 밀림자를 지정된 슬롯에 배치한다 — 관리자가 직접 고른 자리로 확정.
-    /// 빈 자리면 점유, 이미 잡혀 있으면 Occupied, 범위 밖이면 OutOfRange.
+    /// 빈 자리면 점유, 이미 잡혀 있으면 Occupied, 범위 밖이면 SlotOutOfRange.
     /// </summary>
     public async Task<AssignResult> AssignDisplacedAsync(string id, int slot, CancellationToken cancellationToken = default)
     {
@@ -213,7 +213,7 @@ public sealed class DeviceApiClient : IDisposable, ISlotClaimer, IMachineStatusR
             System.Net.HttpStatusCode.OK => AssignResult.Assigned,
             System.Net.HttpStatusCode.NotFound => AssignResult.NotFound,
             System.Net.HttpStatusCode.Conflict => AssignResult.Occupied,
-            System.Net.HttpStatusCode.BadRequest => AssignResult.OutOfRange,
+            System.Net.HttpStatusCode.BadRequest => AssignResult.SlotOutOfRange,
             _ => AssignResult.Failed,
         };
     }
@@ -234,14 +234,17 @@ public sealed class DeviceApiClient : IDisposable, ISlotClaimer, IMachineStatusR
         return true;
     }
 
+    // A missing or null "slot" field in the body gives null, the same as a body that is not valid
+    // JSON.
     private static async Task<int?> ReadSlotAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+        => (await ReadBodyAsync<SlotBody>(response, cancellationToken).ConfigureAwait(false))?.Slot;
+
+    private static async Task<T?> ReadBodyAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+        where T : class
     {
         try
         {
-            var body = await response.Content.ReadFromJsonAsync<SlotBody>(JsonOptions, cancellationToken).ConfigureAwait(false);
-            // A missing or null "slot" field in the body gives null, the same as a body that is
-            // not valid JSON.
-            return body?.Slot;
+            return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken).ConfigureAwait(false);
         }
         catch (JsonException)
         {

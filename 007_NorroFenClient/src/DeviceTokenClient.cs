@@ -117,7 +117,7 @@ public sealed class DeviceTokenClient : IDisposable
             // RejectedSlot is passed through even when the code is not the over-limit code, so a
             // 402 with another code can still carry a slot.
             return new ExchangeResult(null, (int)response.StatusCode,
-                OverLimitHint: body?.Code == RejectCodes.LicenseOverLimit,
+                LicenseOverLimit: body?.Code == RejectCodes.LicenseOverLimit,
                 RejectedSlot: body?.Slot);
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using NorroFen.Core.Api;
 
 namespace NorroFen.Client;
 

@@ -94,7 +94,7 @@ public sealed class ManagerLoginClient : IDisposable
         bool ReplaceOldest);
 
     /// <summary>The 200 body - <c>{ loginId, heartbeatSeconds }</c>.</summary>
-    private sealed record StartedBody(string LoginId, int HeartbeatSeconds);
+    private sealed record StartedBody(string LoginId, int? HeartbeatSeconds);
 
     /// <summary>The 409 body - <c>{ reason, message, max, active }</c>.</summary>
     private sealed record LimitBody(
@@ -133,13 +133,13 @@ public sealed class ManagerLoginClient : IDisposable
                         .ReadFromJsonAsync<StartedBody>(JsonOptions, cancellationToken)
                         .ConfigureAwait(false);
 
-                    // The heartbeat default for an unexpectedly empty body.
+                    // The heartbeat default for a body that is empty or names no interval.
                     const int heartbeatDefault = 60;
 
-                    // A 200 with a null body still counts as Started but with a null LoginId, and
+                    // A 200 with a null body still counts as Registered but with a null LoginId, and
                     // AfterReregister treats that as RetryLater rather than Adopt.
                     return new(
-                        ManagerLoginStartOutcome.Started,
+                        ManagerLoginStartOutcome.Registered,
                         started?.LoginId,
                         started?.HeartbeatSeconds ?? heartbeatDefault,
                         0,

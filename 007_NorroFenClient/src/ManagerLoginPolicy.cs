@@ -27,7 +27,7 @@ public static class ManagerLoginPolicy
     {
         null => ManagerReregisterAction.SignOut,
         { Outcome: ManagerLoginStartOutcome.Unsupported } => ManagerReregisterAction.StopQuietly,
-        { Outcome: ManagerLoginStartOutcome.Started, LoginId: not null } => ManagerReregisterAction.Adopt,
+        { Outcome: ManagerLoginStartOutcome.Registered, LoginId: not null } => ManagerReregisterAction.Adopt,
         _ => ManagerReregisterAction.RetryLater,
     };
 

@@ -20,7 +20,7 @@ public enum SlotAssignment
 
 public enum ManagerLoginStartOutcome
 {
-    Started,
+    Registered,
     LimitReached,
     Unsupported,
     Failed
