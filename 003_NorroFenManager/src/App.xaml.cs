@@ -1,6 +1,7 @@
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using NorroFen.Client;
+using NorroFen.Core;
 using NorroFen.Security;
 
 namespace NorroFen.Manager;
@@ -77,6 +78,8 @@ public partial class App : Application
             tryAutoLogin = false;
             if (credential is not null)
             {
+                // The saved account signs in to the server it was saved for.
+                authServerUrl = credential.AuthServer;
                 var auth = await new NorroFen.Client.AuthClient(authServerUrl)
                     .LoginAsync(credential.Username, credential.Password);
                 if (auth.Success)
