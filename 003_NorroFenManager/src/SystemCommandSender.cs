@@ -41,7 +41,7 @@ public static class SystemCommandSender
             // Cancellation is not caught here and propagates; only the timeout becomes NoReply.
             var result = await replied.Task.WaitAsync(replyWait ?? ReplyWait, cancellationToken).ConfigureAwait(false);
             // Any result other than Success counts as Failed.
-            return result == SystemCommandResult.Success ? SystemCommandOutcome.Applied : SystemCommandOutcome.Failed;
+            return result == SystemCommandResult.Success ? SystemCommandOutcome.Accepted : SystemCommandOutcome.Failed;
         }
         catch (TimeoutException)
         {

@@ -52,4 +52,7 @@ public sealed record DeviceSlotStatusText(
 
         return new DeviceSlotStatusText(local, publicIp, cpu, gpu, ram, disk, resolution, uptime, os, machine, updated);
     }
+
+    /// <summary>The one line the Manager's device list shows, e.g. "192.168.0.5 · CPU 12% · RAM 40% / 16GB · 14:05:09".</summary>
+    public override string ToString() => $"{LocalIp} · CPU {Cpu} · RAM {Ram} · {Updated}";
 }
