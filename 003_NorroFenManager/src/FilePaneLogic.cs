@@ -1,3 +1,4 @@
+using System.IO;
 using NorroFen.FileTransfer;
 
 namespace NorroFen.Manager;

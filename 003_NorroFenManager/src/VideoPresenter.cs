@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using NorroFen.Media;
 
 namespace NorroFen.Manager;
 
