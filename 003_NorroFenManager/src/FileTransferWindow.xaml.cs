@@ -210,7 +210,7 @@ public partial class FileTransferWindow : Window
         var typed = LocalPathBox.Text.Trim();
         if (!FilePaneLogic.IsAcceptablePathInput(typed))
         {
-            ShowError(FileErrors.Describe(FileErrorCode.Fail), PaneErrorSource.Local); // 경로 형식
+            ShowError(FileErrors.Describe(FileErrorCode.InvalidPath), PaneErrorSource.Local); // 경로 형식
             return;
         }
         _ = ShowLocalAsync(typed);
@@ -223,7 +223,7 @@ public partial class FileTransferWindow : Window
         var typed = RemotePathBox.Text.Trim();
         if (!FilePaneLogic.IsAcceptablePathInput(typed))
         {
-            ShowError(FileErrors.Describe(FileErrorCode.Fail), PaneErrorSource.Remote);
+            ShowError(FileErrors.Describe(FileErrorCode.InvalidPath), PaneErrorSource.Remote);
             return;
         }
         _ = ShowRemoteAsync(typed);
@@ -360,7 +360,7 @@ public partial class FileTransferWindow : Window
         catch (Exception ex)
         {
             // 전송 API 는 실패를 결과로 돌려주지 예외로 던지지 않는다(file-transfer-guide.md 5) — 방어적 보간.
-            outcome = new TransferOutcome(0, TransferStatus.Failed, FileErrorCode.SendFailed, ex.Message, 0);
+            outcome = new TransferOutcome(0, TransferStatus.Failed, FileErrorCode.Disconnected, ex.Message, 0);
         }
         // Finish runs on the UI thread after await, but progress updates queued by InvokeAsync may
         // still arrive after it; TransferRow must tolerate that order.

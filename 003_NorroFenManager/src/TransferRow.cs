@@ -114,7 +114,7 @@ public sealed class TransferRow : INotifyPropertyChanged
         EtaText = string.Empty;
         switch (outcome.Status)
         {
-            case TransferStatus.Succeeded:
+            case TransferStatus.Completed:
                 OverallPercent = 100;
                 CurrentText = string.Empty;
                 StatusText = "완료";

@@ -63,6 +63,9 @@ public static class FileErrors
         FileErrorCode.TooMany => "항목이 너무 많습니다. 나눠서 보내 주세요.",
         FileErrorCode.Disconnected => "연결이 끊겼습니다.",
         FileErrorCode.InUse => "다른 프로그램이 파일을 사용 중입니다.",
+        FileErrorCode.Refused => "보내거나 받을 수 없는 항목입니다.",
+        FileErrorCode.ClipboardBusy => "클립보드를 다른 프로그램이 쓰고 있습니다.",
+        FileErrorCode.RemoteError => "원격 PC 에서 오류가 발생했습니다.",
         _ => "알 수 없는 오류입니다.",
     };
 }

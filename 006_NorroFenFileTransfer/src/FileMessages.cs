@@ -14,3 +14,42 @@ public abstract record FileMessage;
 
 /// <summary>요청 <paramref name="RequestId"/> 로 PC 의 드라이브 목록을 요청한다.</summary>
 public sealed record ListRootsRequest(int RequestId) : FileMessage;
+
+/// <summary>파일 <paramref name="ItemIndex"/> 의 다음 조각. <paramref name="Seq"/> 는 전송 안의 일련번호.</summary>
+public sealed record ChunkMessage(int TransferId, long Seq, int ItemIndex, ReadOnlyMemory<byte> Data) : FileMessage;
+
+/// <summary>파일 <paramref name="ItemIndex"/> 의 끝 — 보낸 길이와 SHA-256.</summary>
+public sealed record FileEndMessage(int TransferId, long Seq, int ItemIndex, long Length, ReadOnlyMemory<byte> Sha256)
+    : FileMessage;
+
+/// <summary>보낼 파일을 다 보냈다. 받는 쪽은 <see cref="TransferDone"/> 로 답한다.</summary>
+public sealed record TransferEndMessage(int TransferId, long Seq) : FileMessage;
+
+/// <summary>받는 쪽이 <paramref name="Seq"/> 까지 받아 썼다.</summary>
+public sealed record AckMessage(int TransferId, long Seq) : FileMessage;
+
+/// <summary>받는 쪽이 모든 파일을 확인하고 제자리에 두었다.</summary>
+public sealed record TransferDone(int TransferId) : FileMessage;
+
+/// <summary>어느 쪽이든 전송을 멈춘다 — 사유와 사용자용 문구.</summary>
+public sealed record TransferAbort(int TransferId, FileErrorCode Code, string Message) : FileMessage;
+
+/// <summary>전송 메시지가 속한 전송을 찾는다.</summary>
+internal static class FileMessageRouting
+{
+    /// <summary>전송 메시지의 transfer-id. 요청/응답 메시지는 <c>null</c>.</summary>
+    public static int? TransferIdOf(FileMessage message) => message switch
+    {
+        UploadRequest m => m.TransferId,
+        DownloadRequest m => m.TransferId,
+        DownloadManifest m => m.TransferId,
+        TransferReady m => m.TransferId,
+        ChunkMessage m => m.TransferId,
+        FileEndMessage m => m.TransferId,
+        TransferEndMessage m => m.TransferId,
+        AckMessage m => m.TransferId,
+        TransferDone m => m.TransferId,
+        TransferAbort m => m.TransferId,
+        _ => null,
+    };
+}

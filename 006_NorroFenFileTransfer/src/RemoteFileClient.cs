@@ -378,7 +378,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
             }
             catch (TimeoutException)
             {
-                throw new FileTransferException(FileErrorCode.RequestTimeout,
+                throw new FileTransferException(FileErrorCode.Timeout,
                                                 "원격 PC 가 응답하지 않습니다. 원격 PC 의 Agent 가 파일 전송을 지원하는 버전인지 확인해 주세요.");
             }
             catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)

@@ -414,10 +414,10 @@ public sealed partial class RemoteFileService : IAsyncDisposable
                 active.Receiver?.Post(message);
                 break;
             case AckMessage ack: // 내가 보내는 중이고 상대가 확인했다
-                active.Sender?.OnAck(ack.TransferId, ack.Seq);
+                active.Sender?.OnAck(ack.Seq);
                 break;
-            case TransferDone done: // 내가 보내는 중이고 상대가 다 왔다고 했다
-                active.Sender?.OnDone(done.TransferId);
+            case TransferDone: // 내가 보내는 중이고 상대가 다 왔다고 했다
+                active.Sender?.OnDone();
                 break;
             case TransferReady:
                 active.Ready.TrySetResult(message);
@@ -427,7 +427,7 @@ public sealed partial class RemoteFileService : IAsyncDisposable
                 // waiting for Ready is released with a refusal.
                 active.Ready.TrySetResult(abort);
                 active.Receiver?.Post(abort);
-                active.Sender?.OnPeerAbort(abort.TransferId, abort.Code, abort.Message);
+                active.Sender?.OnPeerAbort(abort.Code, abort.Message);
                 break;
         }
     }

@@ -179,7 +179,7 @@ public sealed class AgentClipboardService(
         if (config.Sync && !_sync)
             _lastText = null; // 꺼졌다 켜지면 시드 기준선을 새로 잡는다.
         // Turning sharing off drops an unused paste slot so a later put-files request for it fails
-        // with BadRequest.
+        // with Protocol.
         if (!config.Sync && _pendingSlot is not null)
         {
             _staging.Created?.Delete(_pendingSlot);
@@ -221,9 +221,9 @@ public sealed class AgentClipboardService(
     {
         if (!_options.Enabled)
             // 우리 정책으로 꺼져 있음 — 그 문구로 응답한다.
-            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.TransferNotAllowed, _options.DisabledMessage)).ConfigureAwait(false);
+            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.Disabled, _options.DisabledMessage)).ConfigureAwait(false);
         else if (!_sync || _clipboard is null)
-            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.TransferNotAllowed, "클립보드 공유가 꺼져 있습니다.")).ConfigureAwait(false);
+            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.Disabled, "클립보드 공유가 꺼져 있습니다.")).ConfigureAwait(false);
         else
         {
             // Only one paste can be pending; a new stage request discards the previous slot and
@@ -258,7 +258,7 @@ public sealed class AgentClipboardService(
         var expectedSlot = _pendingSlot;
         if (!_sync)
             // 스테이징이 오기 전에 공유를 끈 레이스도 같은 사유로 알린다.
-            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.TransferNotAllowed, "클립보드 공유가 꺼져 있습니다.")).ConfigureAwait(false);
+            await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.Disabled, "클립보드 공유가 꺼져 있습니다.")).ConfigureAwait(false);
         else
         {
             var staging = _staging.Created;
@@ -266,7 +266,7 @@ public sealed class AgentClipboardService(
                 || !string.Equals(expectedSlot, request.StagingDir, StringComparison.OrdinalIgnoreCase)
                 || !staging.IsSlot(expectedSlot))
             {
-                await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.BadRequest, "붙여넣기 준비가 끝났거나 맞지 않습니다. 다시 붙여 넣어 주세요.")).ConfigureAwait(false);
+                await TrySendAsync(new ClipReply(request.RequestId, FileErrorCode.Protocol, "붙여넣기 준비가 끝났거나 맞지 않습니다. 다시 붙여 넣어 주세요.")).ConfigureAwait(false);
                 return;
             }
 
@@ -375,9 +375,9 @@ public sealed class AgentClipboardService(
         }
         if (Encoding.UTF8.GetByteCount(text) > _options.Limits.MaxTextBytes)
         {
-            // 너무 크면 값 대신 TooLarge 로 알린다.
+            // 너무 크면 값 대신 TextTooLarge 로 알린다.
             _lastText = null;
-            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.TooLarge)).ConfigureAwait(false);
+            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.TextTooLarge)).ConfigureAwait(false);
         }
         else
         {
@@ -399,7 +399,7 @@ public sealed class AgentClipboardService(
         if (files.Count == 0 || !files.All(f => FileNames.TryNormalizeLocalPath(f, out _)))
         {
             // 로컬 경로로 읽히지 않는 항목은 크기를 재지 않고 넘긴다.
-            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.Unsupported)).ConfigureAwait(false);
+            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.FilesUnsupported)).ConfigureAwait(false);
             return;
         }
         FileSelectionSize size;
@@ -411,7 +411,7 @@ public sealed class AgentClipboardService(
         }
         catch (Exception ex) when (FileErrors.IsFileSystemError(ex))
         {
-            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.Unsupported)).ConfigureAwait(false);
+            await TrySendAsync(new ClipRemoteChanged(ClipChangeKind.FilesUnsupported)).ConfigureAwait(false);
             return;
         }
         // Over the limit only counts and bytes are offered, never paths.

@@ -229,10 +229,11 @@ public sealed class ManagerClipboard : IAsyncDisposable
         }
 
         MarkRemoteChange();
-        _lastText = text.Text;
         try
         {
             await _local.SetTextAsync(text.Text).ConfigureAwait(false);
+            // Recorded only after the write, so after a failed write the same text copied here is still sent.
+            _lastText = text.Text;
             // 텍스트가 설치한 파일 묶음을 대신했으니 닫을 때 정리할 대상이 없다.
             _installedFiles = null;
         }
@@ -459,7 +460,7 @@ public sealed class ManagerClipboard : IAsyncDisposable
                 else
                 {
                     Raise(ClipNoticeKind.Warning,
-                        outcome.Code == FileErrorCode.TransferInProgress
+                        outcome.Code == FileErrorCode.Busy
                             ? "[파일] 창의 전송이 진행 중이라 원격에서 복사한 파일을 가져오지 못했습니다. 전송이 끝난 뒤 원격에서 다시 복사해 주세요."
                             : $"원격에서 복사한 파일을 가져오지 못했습니다: {outcome.Message}");
                 }
@@ -776,7 +777,7 @@ public sealed class ManagerClipboard : IAsyncDisposable
                 return new PasteOutcome(false, upload.Code switch
                 {
                     FileErrorCode.Cancelled => "붙여넣기를 취소했습니다.",
-                    FileErrorCode.TransferInProgress => "[파일] 창의 전송이 진행 중입니다. 전송이 끝난 뒤 다시 붙여 넣어 주세요.",
+                    FileErrorCode.Busy => "[파일] 창의 전송이 진행 중입니다. 전송이 끝난 뒤 다시 붙여 넣어 주세요.",
                     _ => $"파일을 올리지 못했습니다: {upload.Message}",
                 });
             }

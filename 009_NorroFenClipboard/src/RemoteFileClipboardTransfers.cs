@@ -13,13 +13,13 @@ public sealed class RemoteFileClipboardTransfers(RemoteFileClient files) : IClip
     /// Both calls forward to the shared file client, so clipboard transfers use the same file
     /// stream as ordinary file transfers.
     /// </summary>
-    public Task<TransferOutcome?> UploadIfIdleAsync(
+    public Task<TransferOutcome> UploadIfIdleAsync(
         IReadOnlyList<string> localPaths,
         string remoteDirectory,
         Action<TransferProgress>? onProgress,
         CancellationToken cancellationToken) => _files.UploadIfIdleAsync(localPaths, remoteDirectory, onProgress, cancellationToken);
 
-    public Task<TransferOutcome?> DownloadIfIdleAsync(
+    public Task<TransferOutcome> DownloadIfIdleAsync(
         IReadOnlyList<string> remotePaths,
         string localDirectory,
         Action<TransferProgress>? onProgress,
