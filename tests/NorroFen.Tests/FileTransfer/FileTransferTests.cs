@@ -100,8 +100,9 @@ public class FileTransferTests : IDisposable
         using var cancel = new CancellationTokenSource();
         pair.ToManager = m =>
         {
-            if (m is AckMessage) _ = Task.Run(cancel.Cancel);
-            return m;
+            if (m is not AckMessage) return m;
+            _ = Task.Run(cancel.Cancel); // acks are held back, so the upload cannot finish first
+            return null;
         };
         var outcome = await pair.Client.UploadAsync(MakeSources()[..1], Dest("dest"), null, cancel.Token);
 
