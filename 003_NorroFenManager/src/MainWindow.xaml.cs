@@ -77,6 +77,7 @@ public partial class MainWindow : Window
         this.cipher = cipher;
         this.ui = ui;
         previewScheduler = new PreviewScheduler(ui.PreviewIntervalMs);
+        previewAcceptor = new PreviewDirectAcceptor(keyExchange, cipher, new UpnpPortMapper(), new SystemLocalAddressSource(), log: ManagerLog.Info);
         InitializeComponent();
 
         var version = UpdateService.ResolveAppVersion();
@@ -1262,6 +1263,56 @@ public partial class MainWindow : Window
         var cts = previewCts;
         if (authToken is null || !previewPolling || cts is null || !opening.Add(tile.Slot)) return;
         _ = OpenPreviewAsync(tile, cts.Token);
+    }
+
+    /// <summary>
+    /// Opens one tile's subscription within PreviewOpenTimeout and hooks its frames, close and
+    /// route change to the tile. The next pump tick sends the first request. A failure marks the
+    /// tile and schedules the next attempt; stopping polling meanwhile drops the result quietly.
+    /// </summary>
+    private async Task OpenPreviewAsync(MonitorTile tile, CancellationToken ct)
+    {
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(PreviewOpenTimeout);
+            var token = await authToken.GetAsync(timeout.Token);
+            var subscription = await PreviewSubscription.OpenAsync(
+                CurrentSignalingUrl, tile.Slot, token, keyExchange, cipher, previewAcceptor, ManagerLog.Info, timeout.Token);
+            if (ct.IsCancellationRequested || !tiles.Contains(tile) || previews.ContainsKey(tile.Slot))
+            {
+                await DisposeQuietlyAsync(subscription);
+                return;
+            }
+
+            subscription.FrameReceived += (_, frame) => OnPreviewFrame(tile, frame);
+            subscription.Closed += (_, _) => OnPreviewClosed(tile, subscription);
+            subscription.RouteChanged += (_, _) => Dispatcher.InvokeAsync(() => tile.PreviewDirect = subscription.IsDirect);
+            previews[tile.Slot] = subscription;
+            tile.PreviewDirect = subscription.IsDirect;
+            tile.PreviewActive = true;
+        }
+        catch (Exception) when (ct.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            MarkTileOffline(tile, ShortReason(ex));
+            tile.NextAttemptMs = Environment.TickCount64 + RetryDelayMs(ex);
+        }
+        finally
+        {
+            opening.Remove(tile.Slot);
+        }
+    }
+
+    /// <summary>세션 창의 이전/다음 PC 버튼을 지금 갈 수 있는 자리에 맞춘다.</summary>
+    private void UpdateNavigation(RemoteSessionWindow window)
+    {
+        var entries = SlotEntries().ToArray();
+        window.SetNavigation(
+            SlotNavigator.Step(entries, window.Slot, forward: false) is not null,
+            SlotNavigator.Step(entries, window.Slot, forward: true) is not null);
     }
 
     // 미리보기 연결에서 프레임이 오면 호출된다(디스패처 밖).

@@ -645,7 +645,7 @@ public partial class RemoteSessionWindow : Window
         DropDirectLinks();
         FilesButton.IsEnabled = false;
         _audio.OnControlLost();
-        _displays.OnControlLost(restart: false);
+        _displays.OnControlLost(pcChanged: false);
         _fileWindow?.Close();
         // Fields are cleared before the async dispose so that incoming frames and key handlers see
         // null at once and stop using services that are shutting down.
@@ -1930,7 +1930,7 @@ public partial class RemoteSessionWindow : Window
         var decision = KeyForwarding.Classify(e.Key, e.SystemKey, e.ImeProcessedKey);
         IReadOnlyList<string> files = Array.Empty<string>();
         var pasting = clip.IsPasting;
-        var hasFiles = !pasting && decision.VirtualKey == 0x56 && clip.TryGetPasteFiles(ref files);
+        var hasFiles = !pasting && decision.VirtualKey == 0x56 && clip.TryGetPasteFiles(out files);
         switch (PasteKeyPolicy.Decide(decision, Keyboard.Modifiers, _heldKeys, e.IsRepeat, pasting, hasFiles))
         {
             case PasteKeyPolicy.Verdict.Swallow:
@@ -2307,7 +2307,7 @@ public partial class RemoteSessionWindow : Window
             SetCaption(DisconnectButton, "이 창 닫기");
             FilesButton.IsEnabled = false;
             _audio.OnControlLost();
-            _displays.OnControlLost(restart: false);
+            _displays.OnControlLost(pcChanged: false);
             CancelPaste();
             _fileWindow?.MarkDisconnected();
         });
@@ -2370,7 +2370,7 @@ public partial class RemoteSessionWindow : Window
 
         FilesButton.IsEnabled = false;
         _audio.OnControlLost();
-        _displays.OnControlLost(restart: false);
+        _displays.OnControlLost(pcChanged: false);
         _fileWindow?.Close();
         var files = _files;
         _files = null;
