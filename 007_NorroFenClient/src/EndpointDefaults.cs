@@ -13,7 +13,7 @@ public static class EndpointDefaults
 
     /// <summary>The URL the server named, else the configured one; applying it twice changes nothing.</summary>
     public static string ResolveSignalingUrl(string? signalingUrl) =>
-        string.IsNullOrWhiteSpace(signalingUrl) ? Setting(SignalingUrlVariable, "ws://localhost:5000/ws") : signalingUrl;
+        string.IsNullOrWhiteSpace(signalingUrl) ? Setting(SignalingUrlVariable, "ws://localhost:8765/ws") : signalingUrl;
 
     /// <summary>The Velopack release feed of one app, e.g. "console" for the Manager.</summary>
     public static string UpdateFeedUrl(string appKey) => $"{WebBaseUrl.TrimEnd('/')}/updates/{Uri.EscapeDataString(appKey)}";
