@@ -35,14 +35,23 @@ internal sealed class StaClipboardAccess : IClipboardAccess
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         _dispatcher = ready.Task.GetAwaiter().GetResult();
-        _dispatcher.Invoke(() =>
+        try
         {
-            // A message-only window: it is never shown and only receives the clipboard notices.
-            _listener = new HwndSource(new HwndSourceParameters("NorroFenClipboard") { ParentWindow = new IntPtr(-3) });
-            _listener.AddHook(OnMessage);
-            if (!AddClipboardFormatListener(_listener.Handle))
-                throw new ClipboardUnavailableException("클립보드 변경을 들을 수 없습니다.");
-        });
+            _dispatcher.Invoke(() =>
+            {
+                // A message-only window: it is never shown and only receives the clipboard notices.
+                _listener = new HwndSource(new HwndSourceParameters("NorroFenClipboard") { ParentWindow = new IntPtr(-3) });
+                _listener.AddHook(OnMessage);
+                if (!AddClipboardFormatListener(_listener.Handle))
+                    throw new ClipboardUnavailableException("클립보드 변경을 들을 수 없습니다.");
+            });
+        }
+        catch
+        {
+            // The caller gets no object to dispose, so the clipboard thread is ended here.
+            Dispose();
+            throw;
+        }
     }
 
     public event EventHandler<ClipboardChangedEventArgs>? Changed;
