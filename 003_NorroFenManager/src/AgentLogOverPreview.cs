@@ -24,6 +24,8 @@ public static class AgentLogOverPreview
         {
             if (e.Channel == ChannelType.Log) fetcher.TryComplete(e.Payload.Span);
         };
+        // A link that closes before the reply ends the wait at once instead of at the timeout.
+        link.Closed += (_, _) => fetcher.CancelAll();
         // Preview mode sets up only the tunnel; the agent reply is read from the Log channel.
         await link.ConnectAsync(PeerRole.Console, slot, authToken, null, UpdateService.ResolveAppVersion(), LinkMode.Preview, cancellationToken).ConfigureAwait(false);
         // Replies are capped at 4 MiB (4,194,304 bytes).
