@@ -1,3 +1,4 @@
+using NorroFen.Client;
 using NorroFen.Manager;
 
 namespace NorroFen.Tests;
@@ -75,5 +76,28 @@ public class ManagerStartTests
         Assert.Equal(new[] { 1, 2, 3 }, SlotArrangement.Swap([1, 2, 3], 1, 9));
         Assert.True(SlotArrangement.IsUnchanged([1, 2, 3]));
         Assert.False(SlotArrangement.IsUnchanged([2, 1, 3]));
+    }
+
+    [Fact]
+    public void DisplacedDevicesPopUpOnceEachUnlessTheWindowIsOpen()
+    {
+        static DisplacedDeviceInfo Device(string id, bool attempting, string by = "") =>
+            new(id, id, id, "", "", "", 2, by, new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Unspecified), null, attempting);
+        var alert = new DisplacedAlert();
+        DisplacedDeviceInfo[] list = [Device("a", true), Device("b", false)];
+        Assert.Equal(new DisplacedAlertDecision(true, 1, 2), alert.Update(list, windowOpen: false));
+        alert.MarkShown(["a"]);
+        Assert.False(alert.Update(list, windowOpen: false).ShowPopup);
+        // Seen in the open window counts as shown; an emptied list forgets, so it pops up again.
+        Assert.Equal(new DisplacedAlertDecision(false, 0, 1), alert.Update([Device("c", true)], windowOpen: true));
+        Assert.False(alert.Update([Device("c", true)], windowOpen: false).ShowPopup);
+        alert.Update([], windowOpen: false);
+        Assert.True(alert.Update([Device("c", true)], windowOpen: false).ShowPopup);
+
+        DeviceSlotInfo[] slots = [new(1, "", false, null, false, IsRegistered: false), new(2, "사무실", true, null, false), new(4, "", false, null, true)];
+        Assert.Equal(new[] { 1, 3 }, DisplacedAlert.FreeSlots(4, slots));
+        Assert.Equal("사무실", DisplacedAlert.TakenBy(Device("a", true), slots));
+        Assert.Equal("집 PC", DisplacedAlert.TakenBy(Device("a", true, " 집 PC "), slots));
+        Assert.Equal("다른 PC", DisplacedAlert.TakenBy(Device("a", true), [slots[0]]));
     }
 }
