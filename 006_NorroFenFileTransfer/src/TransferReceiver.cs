@@ -6,7 +6,7 @@ namespace NorroFen.FileTransfer;
 /// <summary>
 /// 받는 쪽. 파일을 <c>&lt;이름&gt;.part</c> 로 쓰고 <see cref="TransferOptions.AckEvery"/> 개마다 확인을 보낸다.
 /// FileEnd 에서 길이와 SHA-256 을 맞춰 본 뒤(다르면 HashMismatch) 이름을 바꾸고, TransferEnd 에 TransferDone 으로 답한다.
-/// 같은 이름의 파일이 있으면 덮지 않고 <see cref="FileNames.UniqueName"/> 으로 피한다.
+/// 같은 이름의 파일(<c>.part</c> 도)이 있으면 덮지 않고 <see cref="FileNames.UniqueName"/> 으로 피한다.
 /// </summary>
 internal sealed class TransferReceiver : TransferEndpoint
 {
@@ -133,9 +133,9 @@ internal sealed class TransferReceiver : TransferEndpoint
         _current = itemIndex;
         TransferItem item = Items[itemIndex];
         string path = Path.Combine(_destination, item.RelativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        _partPath = path + ".part";
-        _file = new FileStream(_partPath, FileMode.Create, FileAccess.Write, FileShare.None, Options.ChunkSize, useAsync: true);
+        string directory = Directory.CreateDirectory(Path.GetDirectoryName(path)!).FullName;
+        _partPath = Path.Combine(directory, FileNames.UniqueName(directory, Path.GetFileName(path) + ".part", isDirectory: false));
+        _file = new FileStream(_partPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, Options.ChunkSize, useAsync: true);
         _hash?.Dispose();
         _hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         _written = 0;

@@ -60,6 +60,19 @@ public class FileTransferTests : IDisposable
     }
 
     [Fact]
+    public async Task UploadKeepsAFileNamedLikeItsPart()
+    {
+        await using var pair = new FilePair();
+        string dest = Dest("dest");
+        File.WriteAllText(Path.Combine(dest, "a.bin.part"), "mine");
+        var outcome = await pair.Client.UploadAsync(MakeSources()[..1], dest);
+
+        Assert.Equal(TransferStatus.Completed, outcome.Status);
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(dest, "a.bin.part")));
+        Assert.Equal(["a.bin", "a.bin.part"], Directory.GetFiles(dest).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
     public async Task DownloadFetchesFilesAndFolders()
     {
         await using var pair = new FilePair();
