@@ -31,11 +31,7 @@ public sealed class ServerReflexiveProbe : IReflexiveProbe
         try
         {
             var (host, port) = ReflectorProtocol.FromSignalingUrl(_signalingUrl);
-            IPAddress[] addresses = IPAddress.TryParse(host, out var literal)
-                ? [literal]
-                : await Dns.GetHostAddressesAsync(host, budget.Token).ConfigureAwait(false);
-            // The punch socket is bound as IPv4, so only an IPv4 reflector can be reached from it.
-            var target = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+            var target = await ReflectorProtocol.ResolveIPv4Async(host, budget.Token).ConfigureAwait(false);
             if (target is null)
                 return null;
 

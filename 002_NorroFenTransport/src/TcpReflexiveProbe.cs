@@ -36,13 +36,7 @@ public static class TcpReflexiveProbe
 
         try
         {
-            // A literal IP skips DNS; a host name is resolved within the same time budget.
-            IPAddress[] addresses = IPAddress.TryParse(host, out IPAddress? literal)
-                ? [literal]
-                : await Dns.GetHostAddressesAsync(host, budget.Token).ConfigureAwait(false);
-
-            // Only IPv4 is used, since the punch sockets are bound as IPv4.
-            IPAddress? target = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+            IPAddress? target = await ReflectorProtocol.ResolveIPv4Async(host, budget.Token).ConfigureAwait(false);
 
             if(target == null)
                 return null; // 현 릴리스는 IPv4만

@@ -95,5 +95,17 @@ public static class ReflectorProtocol
         return (signalingUrl.Host, port);
     }
 
+    /// <summary>
+    /// The reflector host's IPv4 address, or null when it has none: the punch sockets are bound as
+    /// IPv4. A literal IP skips DNS; a host name is resolved within the caller's time budget.
+    /// </summary>
+    public static async Task<IPAddress?> ResolveIPv4Async(string host, CancellationToken ct)
+    {
+        IPAddress[] addresses = IPAddress.TryParse(host, out IPAddress? literal)
+            ? [literal]
+            : await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
+        return addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+    }
+
     private static readonly byte[] Magic = "OXRF"u8.ToArray();
 }
