@@ -11,6 +11,8 @@ await using var server = await SignalingServer.StartAsync(
     Setting("NORROFEN_SIGNALING_PORT", 8765), Setting("EVDEBEX_REFLECTOR_PORT", 3479));
 Console.WriteLine($"signaling {server.Url} · reflector udp/tcp 127.0.0.1:{server.ReflectorPort}");
 var stop = new TaskCompletionSource();
-using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.TrySetResult(); });
-using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.TrySetResult(); });
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 await stop.Task;
+
+void Stop(PosixSignalContext context) { context.Cancel = true; stop.TrySetResult(); }

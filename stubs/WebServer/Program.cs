@@ -215,10 +215,12 @@ app.MapPost("api/telemetry/connect-mode", (HttpContext http, ConnectModeReport r
 await app.StartAsync();
 Console.WriteLine($"web {app.Urls.First()} · Manager seats {seats}");
 var stop = new TaskCompletionSource();
-using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.TrySetResult(); });
-using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.TrySetResult(); });
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 await stop.Task;
 await app.StopAsync();
+
+void Stop(PosixSignalContext context) { context.Cancel = true; stop.TrySetResult(); }
 
 internal sealed record LoginRequest(string? Username, string? Password);
 internal sealed record SeatRequest(string? MachineName, string? AppVersion, bool ReplaceOldest);
