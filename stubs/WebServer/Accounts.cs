@@ -43,6 +43,15 @@ internal sealed class Account(string username, string password, int slots)
     public int? SlotOf(string installationId) =>
         Array.FindIndex(Slots, d => d?.InstallationId == installationId) is var index and >= 0 ? index + 1 : null;
 
+    /// <summary>Records a call from a displaced installation as its latest attempt; false when it is not displaced.</summary>
+    public bool Attempted(string? installationId)
+    {
+        var entries = Displaced.Where(d => d.Value.Device.InstallationId == installationId).ToArray();
+        foreach (var (id, displaced) in entries)
+            Displaced[id] = (displaced.Device, displaced.Info with { LastAttemptUtc = DateTime.UtcNow });
+        return entries.Length > 0;
+    }
+
     /// <summary>Takes the installation out of any slot it holds and off the displaced list.</summary>
     public void Drop(string installationId)
     {
@@ -54,8 +63,8 @@ internal sealed class Account(string username, string password, int slots)
 
 internal sealed class Device(string installationId, string name)
 {
-    /// <summary>How long a claim or status report keeps a device online.</summary>
-    private static readonly TimeSpan OnlineWindow = TimeSpan.FromSeconds(60);
+    /// <summary>How long a claim or status report keeps a device online, and a displaced one's call attempting.</summary>
+    public static readonly TimeSpan OnlineWindow = TimeSpan.FromSeconds(60);
 
     public string InstallationId { get; } = installationId;
     public string Name { get; set; } = name;

@@ -84,12 +84,15 @@ app.MapGet("api/devices", (HttpContext http) => Signed(http, account => Results.
     account.Slots.Length,
     seats,
     0,
-    [.. account.Slots.Select((device, index) => device is null
-        ? new DeviceSlotInfo(index + 1, "", false, null, false, IsRegistered: false)
-        : new DeviceSlotInfo(index + 1, device.Name, device.IsOnline, device.LastSeenUtc, false, device.Status))],
+    // Only the slots that a device holds; the Manager fills the vacant ones itself.
+    [.. account.Slots.Select((device, index) => (device, slot: index + 1)).Where(d => d.device is not null)
+        .Select(d => new DeviceSlotInfo(d.slot, d.device!.Name, d.device.IsOnline, d.device.LastSeenUtc, false, d.device.Status))],
     account.Logins.Count,
     Caller(http),
-    [.. account.Displaced.Values.Select(d => d.Info)]))));
+    [.. account.Displaced.Values.Select(d => d.Info with
+    {
+        Attempting = d.Info.LastAttemptUtc is { } at && DateTime.UtcNow - at < Device.OnlineWindow,
+    })]))));
 
 app.MapPost("api/devices/claim", (HttpContext http, ClaimRequest request) => Signed(http, account =>
 {
@@ -122,7 +125,11 @@ app.MapPost("api/devices/claim", (HttpContext http, ClaimRequest request) => Sig
 app.MapPost("api/devices/{slot:int}/status", (HttpContext http, int slot, StatusReport report) => Signed(http, account =>
 {
     // Only the installation that holds the slot reports for it; a displaced one hears 404.
-    if (account.At(slot) is not { } device || device.InstallationId != report.InstallationId) return Results.NotFound();
+    if (account.At(slot) is not { } device || device.InstallationId != report.InstallationId)
+    {
+        account.Attempted(report.InstallationId);
+        return Results.NotFound();
+    }
     device.Status = new DeviceSlotStatus(report.LocalIp, Caller(http), report.CpuPercent, report.GpuPercent, report.RamPercent,
         report.RamTotalMb, report.DiskFreeBytes, report.DiskTotalBytes, report.ScreenWidth, report.ScreenHeight,
         report.ScreenScalePercent, report.OsVersion, report.MachineName, report.UptimeSeconds, DateTime.UtcNow);
@@ -131,7 +138,11 @@ app.MapPost("api/devices/{slot:int}/status", (HttpContext http, int slot, Status
 }));
 
 app.MapGet("api/devices/mine", (HttpContext http, string installationId) => Signed(http, account =>
-    account.SlotOf(installationId) is { } slot ? Results.Ok(new { slot }) : Results.NotFound()));
+{
+    if (account.SlotOf(installationId) is { } slot) return Results.Ok(new { slot });
+    account.Attempted(installationId);
+    return Results.NotFound();
+}));
 
 app.MapDelete("api/devices/{slot:int}", (HttpContext http, int slot) => Signed(http, account =>
 {
@@ -200,9 +211,7 @@ app.MapPost("device/token", (DeviceTokenRequest request) =>
         if (holder.Account.SlotOf(holder.InstallationId) is { } slot)
             // The token never expires; the lifetime only fills the field that the agent reads.
             return Results.Ok(new { token = state.Issue(holder.Account), expiresInSeconds = 3600, slot });
-        return holder.Account.Displaced.Values.Any(d => d.Device.InstallationId == holder.InstallationId)
-            ? Results.Conflict(new { unassigned = true })
-            : Results.Unauthorized();
+        return holder.Account.Attempted(holder.InstallationId) ? Results.Conflict(new { unassigned = true }) : Results.Unauthorized();
     }
 });
 
