@@ -1390,9 +1390,9 @@ public partial class RemoteSessionWindow : Window
             stream.Dispose();
             return false;
         }
-        // View-only may have started during the handshake, and a direct link must not be installed
-        // then.
-        if (!_viewOnly.AllowsDirectUpgrade)
+        // View-only, teardown or a switch to another PC may have started during the handshake, and
+        // a direct link must not be installed then.
+        if (_closed || _teardown.Started || stamp != Volatile.Read(ref _generation) || !_viewOnly.AllowsDirectUpgrade)
         {
             await DisposeDirectLinkAsync(link).ConfigureAwait(false);
             return false;

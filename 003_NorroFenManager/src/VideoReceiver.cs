@@ -455,9 +455,9 @@ sealed class VideoReceiver : IDisposable
         _flushes = 0;
 
         _busyWindows = busy ? _busyWindows + 1 : 0;
-        // The check is strict, so fallback comes on the sixth busy window in a row; any window
-        // that is not busy resets the count to zero.
-        if (_busyWindows > MaxBusyWindows)
+        // Fallback comes on the fifth busy window in a row; any window that is not busy resets
+        // the count to zero.
+        if (_busyWindows >= MaxBusyWindows)
             Fallback($"화면을 제때 풀지 못합니다(디코더: {_decoder?.Kind})");
     }
 
