@@ -208,11 +208,21 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
                 out _,
                 out IDirect3DDeviceContext context).CheckError();
 
-            using (ID3D11Multithread mt = device.QueryInterface<ID3D11Multithread>())
-                mt.SetMultithreadProtected(true);
+            try
+            {
+                using (ID3D11Multithread mt = device.QueryInterface<ID3D11Multithread>())
+                    mt.SetMultithreadProtected(true);
 
-            return new GpuVideoPipeline(device, context, duplication: null,
-                adapter!.Description1.VendorId, originX: 0, originY: 0, width, height, showCursor: false);
+                return new GpuVideoPipeline(device, context, duplication: null,
+                    adapter!.Description1.VendorId, originX: 0, originY: 0, width, height, showCursor: false);
+            }
+            catch
+            {
+                // As in Create, the device and context are released before the exception goes on.
+                context.Dispose();
+                device.Dispose();
+                throw;
+            }
         }
     }
 
@@ -524,10 +534,9 @@ sealed partial class GpuVideoPipeline
             using IMFMediaBuffer buffer = MediaFactory.MFCreateDXGISurfaceBuffer(typeof(IDirect3DTexture2D).GUID, _ring[index], 0, false);
             using IMFSample inputSample = MediaFactory.MFCreateSample();
             inputSample.AddBuffer(buffer);
-            // Sample time is in 100-nanosecond units counted from encoder creation. For example,
-            // 1.5 s of elapsed Stopwatch ticks gives 15,000,000, whatever the Stopwatch frequency
-            // is.
-            inputSample.SampleTime = (Stopwatch.GetTimestamp() - _startTicks) * 10_000_000 / Stopwatch.Frequency;
+            // Sample time is in 100-nanosecond units (TimeSpan ticks) counted from encoder creation.
+            // For example, 1.5 s elapsed gives 15,000,000, whatever the Stopwatch frequency is.
+            inputSample.SampleTime = Stopwatch.GetElapsedTime(_startTicks).Ticks;
             // The duration is also in 100 ns units. At 60 fps it is 166,666, and at the lowest
             // clamped rate of 1 fps it is 10,000,000.
             inputSample.SampleDuration = 10_000_000 / _tuning.Fps;

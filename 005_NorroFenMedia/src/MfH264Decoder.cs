@@ -231,7 +231,11 @@ public static partial class MfH264Decoder
                         throw Failure(ResultCode.Notaccepting.Code,
                                       "출력을 뺀 뒤에도 입력을 받지 않았다", null, flush: true);
                 }
-                latest = DrainOutput(latest);
+                // DrainOutput owns the frame it is handed and releases it if it throws, so the
+                // catch below must not hold it too.
+                DecodedFrame? drained = latest;
+                latest = null;
+                latest = DrainOutput(drained);
 
                 // The backlog judges the stream across calls. Too many picture-carrying inputs
                 // without any output becomes BadData, and on hardware an unanswered keyframe
@@ -690,6 +694,7 @@ public static partial class MfH264Decoder
             });
             SafeRelease(() => _spareSample?.Dispose());
             SafeRelease(() => _staging?.Dispose());
+            SafeRelease(() => _transform.Dispose());
             SafeRelease(() => _manager?.Dispose());
             SafeRelease(() => _context?.Dispose());
             // 장치를 마지막까지 붙잡고, 그 위에 만든 것이 먼저 놓이게 한다.
