@@ -99,6 +99,10 @@ public sealed class DeviceApiClient : IDisposable, ISlotClaimer, IMachineStatusR
     {
         using HttpResponseMessage response = await _http.DeleteAsync(new Uri($"api/devices/{slot}", UriKind.Relative), cancellationToken).ConfigureAwait(false);
         // 이미 비어 있는 슬롯을 풀어도 실패가 아니다.
+        if (response.StatusCode != System.Net.HttpStatusCode.NotFound)
+        {
+            response.EnsureSuccessStatusCode();
+        }
     }
 
     /// <summary>

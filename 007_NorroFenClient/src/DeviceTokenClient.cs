@@ -96,10 +96,10 @@ public sealed class DeviceTokenClient : IDisposable
             return new ExchangeResult(null, (int)response.StatusCode, UnassignedHint: body?.Unassigned == true);
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or HttpRequestException
-            or TaskCanceledException)
+            or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             // A failure reading the body keeps the 409 status but drops the hint, so the caller
-            // never sees a stale or guessed unassigned flag.
+            // never sees a stale or guessed unassigned flag. A caller's cancellation propagates.
             return new ExchangeResult(null, (int)response.StatusCode); // body unreadable → plain 409 semantics
         }
     }

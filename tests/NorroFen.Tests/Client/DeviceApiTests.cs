@@ -67,17 +67,19 @@ public class DeviceApiTests
     [Fact]
     public async Task RenameReorderAndReleaseReachTheServer()
     {
-        using var server = new FakeWebServer(r => (r.Path == "/api/devices/9" ? 404 : 200, null));
+        using var server = new FakeWebServer(r => (r.Path == "/api/devices/9" ? 404 : r.Path == "/api/devices/5" ? 401 : 200, null));
         using var api = new DeviceApiClient(server.Url, "T");
 
         Assert.True(await api.RenameAsync(2, "Desk"));
         Assert.False(await api.RenameAsync(9, "Gone"));
         await api.ReorderAsync([3, 1, 2]);
         await api.ReleaseAsync(9);
+        // A release the server refuses is not taken for done.
+        await Assert.ThrowsAsync<HttpRequestException>(() => api.ReleaseAsync(5));
 
         Assert.Equal(
             ["PATCH /api/devices/2 {\"name\":\"Desk\"}", "PATCH /api/devices/9 {\"name\":\"Gone\"}",
-             "PUT /api/devices/order {\"slots\":[3,1,2]}", "DELETE /api/devices/9 "],
+             "PUT /api/devices/order {\"slots\":[3,1,2]}", "DELETE /api/devices/9 ", "DELETE /api/devices/5 "],
             server.Requests.Select(r => $"{r.Method} {r.Path} {r.Body}"));
     }
 
