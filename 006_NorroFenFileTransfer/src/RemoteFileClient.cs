@@ -363,13 +363,14 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
         try
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
-            // Also covers teardown that already started: the caller gets Disconnected rather than
-            // a bare cancellation.
-            if (linked.IsCancellationRequested)
+            // Teardown that already started gives the caller Disconnected rather than a bare
+            // cancellation; the caller's own cancellation stays a cancellation.
+            if (_lifetime.IsCancellationRequested)
             {
                 // 이미 취소된 경우 — TaskCanceledException 대신 의미 있는 류 (합의 8.5)
                 throw new FileTransferException(FileErrorCode.Disconnected, FileErrors.Describe(FileErrorCode.Disconnected));
             }
+            cancellationToken.ThrowIfCancellationRequested();
             await SendMessageAsync(build(requestId), linked.Token).ConfigureAwait(false);
             FileMessage response;
             try
