@@ -231,11 +231,7 @@ public static partial class MfH264Decoder
                         throw Failure(ResultCode.Notaccepting.Code,
                                       "출력을 뺀 뒤에도 입력을 받지 않았다", null, flush: true);
                 }
-                // DrainOutput owns the frame it is handed and releases it if it throws, so the
-                // catch below must not hold it too.
-                DecodedFrame? drained = latest;
-                latest = null;
-                latest = DrainOutput(drained);
+                latest = DrainOutput(latest);
 
                 // The backlog judges the stream across calls. Too many picture-carrying inputs
                 // without any output becomes BadData, and on hardware an unanswered keyframe
