@@ -339,7 +339,8 @@ public partial class MainWindow : Window
             sessions.Count,
             ServerReflexiveProbe.ForSignaling(CurrentSignalingUrl),
             new ServerTcpReflexiveProbe(CurrentSignalingUrl));
-        window.Closed += (_, _) => OnSessionWindowClosed(window.Slot, window);
+        // The key is found by the window, since one closed mid-switch has not yet taken its new Slot.
+        window.Closed += (_, _) => OnSessionWindowClosed(sessions.FirstOrDefault(p => ReferenceEquals(p.Value, window)).Key, window);
         window.LinkModeChanged += (_, _) => ShowLinkMode(window.Slot, window);
         window.FullscreenChanged += (_, _) => UpdateNavigation(window);
         window.NavigateRequested += async (_, forward) => await NavigateAsync(window, forward);
@@ -430,7 +431,8 @@ public partial class MainWindow : Window
             return;
         }
         // 슬롯 번호를 다루는 작업 중에는 이동하지 않는다.
-        if (reordering || !connectingSlots.Add(slot)) return;
+        // Nor while this window's own connect or switch still runs, so two never overlap.
+        if (reordering || connectingSlots.Contains(from.Slot) || !connectingSlots.Add(slot)) return;
         var name = tiles.FirstOrDefault(t => t.Slot == slot)?.DisplayName ?? $"{slot}번 PC";
         var oldSlot = from.Slot;
         try

@@ -2145,6 +2145,9 @@ public partial class RemoteSessionWindow : Window
         var (button, known) = MapButton(e.ChangedButton);
         if (known)
             Send(new InputEvent(InputEventType.MouseButton, 0, 0, button, 1));
+        // The capture brings the release here even over the header bar or off the picture, so
+        // the remote button is not left held down.
+        ScreenImage.CaptureMouse();
     }
 
     private void OnScreenMouseUp(object sender, MouseButtonEventArgs e)
@@ -2152,6 +2155,9 @@ public partial class RemoteSessionWindow : Window
         var (button, known) = MapButton(e.ChangedButton);
         if (known)
             Send(new InputEvent(InputEventType.MouseButton, 0, 0, button, 0));
+        if (Mouse.LeftButton == MouseButtonState.Released && Mouse.RightButton == MouseButtonState.Released &&
+            Mouse.MiddleButton == MouseButtonState.Released)
+            ScreenImage.ReleaseMouseCapture();
     }
 
     private void OnScreenMouseWheel(object sender, MouseWheelEventArgs e)
