@@ -21,15 +21,6 @@ public class DirectPathTests
         public IReadOnlyList<string> Ipv4Addresses() => ips;
     }
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static Task<ChannelDataEventArgs> NextFrame(IDirectLink link)
     {
         var frame = new TaskCompletionSource<ChannelDataEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -41,7 +32,7 @@ public class DirectPathTests
     public async Task DirectTcpLinkSkipsRefusedCandidateCarriesFramesAndSeesPeerClose()
     {
         using var listener = new DirectListener();
-        var dialing = DirectConnector.ConnectAsync([$"127.0.0.1:{ClosedPort()}", $"127.0.0.1:{listener.Port}"], Wait, default);
+        var dialing = DirectConnector.ConnectAsync([$"127.0.0.1:{FakeWebServer.FreePort()}", $"127.0.0.1:{listener.Port}"], Wait, default);
         var accepted = await listener.AcceptAsync(default).WaitAsync(Wait);
         var dialed = await dialing;
         Assert.NotNull(dialed);
@@ -89,7 +80,7 @@ public class DirectPathTests
     public async Task TcpPunchRetriesUntilThePeerOpensAndLeavesFromTheReservedPort()
     {
         using var reservation = TcpPuncher.Reserve();
-        var port = ClosedPort();
+        var port = FakeWebServer.FreePort();
         var punching = TcpPuncher.ConnectAsync(reservation.Port, [new IPEndPoint(IPAddress.Loopback, port)], Wait, TcpPuncher.DefaultAttemptTimeout, default);
         await Task.Delay(400);
         var peer = new TcpListener(IPAddress.Loopback, port);
