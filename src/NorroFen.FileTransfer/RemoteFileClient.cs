@@ -63,7 +63,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
     }
 
     //=========================================================================
-    // 요청/응답 op (Task 9.1)
+    // 요청/응답 op
     //=========================================================================
 
     public async Task<DirectoryListing> ListRootsAsync(CancellationToken cancellationToken = default)
@@ -93,7 +93,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
     }
 
     //=========================================================================
-    // 전송 (Task 9.3)
+    // 전송
     //=========================================================================
 
     /// <summary>
@@ -367,7 +367,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
             // cancellation; the caller's own cancellation stays a cancellation.
             if (_lifetime.IsCancellationRequested)
             {
-                // 이미 취소된 경우 — TaskCanceledException 대신 의미 있는 류 (합의 8.5)
+                // 이미 취소된 경우 — TaskCanceledException 대신 의미 있는 류
                 throw new FileTransferException(FileErrorCode.Disconnected, FileErrors.Describe(FileErrorCode.Disconnected));
             }
             cancellationToken.ThrowIfCancellationRequested();
@@ -384,7 +384,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
             }
             catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
             {
-                // 응답 대기 중 틴어다운 — 같은 Disconnected (합의 8.5)
+                // 응답 대기 중 틴어다운 — 같은 Disconnected
                 throw new FileTransferException(FileErrorCode.Disconnected, FileErrors.Describe(FileErrorCode.Disconnected));
             }
             if (response is RequestFailed failed)
@@ -481,7 +481,7 @@ public sealed partial class RemoteFileClient : IAsyncDisposable
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {
-            // _lifetime.Cancel (해제) 가 하는 쓰기 취소 — 류 있는 결과 (합의 8.5)
+            // _lifetime.Cancel (해제) 가 하는 쓰기 취소 — 류 있는 결과
             throw new FileTransferException(FileErrorCode.Disconnected, FileErrors.Describe(FileErrorCode.Disconnected));
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
