@@ -104,10 +104,10 @@ public static class FileCodec
         var r = new Reader(data);
         // The kind byte is cast without checking it; an unknown value reaches the default arm of
         // the switch and becomes a FormatException.
-        FileMessageKind containerKind = (FileMessageKind)r.Byte();
+        FileMessageKind kind = (FileMessageKind)r.Byte();
         // Arguments are evaluated left to right, so the reads happen in the order the fields were
         // written; swapping constructor arguments would break that order.
-        FileMessage message = containerKind switch
+        FileMessage message = kind switch
         {
             FileMessageKind.ListRootsRequest => new ListRootsRequest(r.Int()),
             FileMessageKind.ListDirRequest => new ListDirRequest(r.Int(), r.Str()),
