@@ -65,8 +65,8 @@ public static class CredentialStore
             if (!File.Exists(path)) return null;
             var protectedBytes = File.ReadAllBytes(path);
             var plain = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
-            var s = JsonSerializer.Deserialize<Stored>(plain);
-            return s == null ? null : new StoredCredential(s.AuthServer, s.Username, s.Password, s.DeviceToken, s.DeviceSlot);
+            var stored = JsonSerializer.Deserialize<Stored>(plain);
+            return stored == null ? null : new StoredCredential(stored.AuthServer, stored.Username, stored.Password, stored.DeviceToken, stored.DeviceSlot);
         }
         catch (CryptographicException)
         {
