@@ -13,13 +13,13 @@ public readonly record struct ViewportHint(int Width, int Height)
 
     public byte[] Serialize()
     {
-        var b = new byte[Length];
-        b[0] = KindViewport;
+        var bytes = new byte[Length];
+        bytes[0] = KindViewport;
         // Width and height are signed 32-bit values. Serialize does not validate them, but
         // TryParse rejects values of 0 or below.
-        BinaryPrimitives.WriteInt32BigEndian(b.AsSpan(1), Width);
-        BinaryPrimitives.WriteInt32BigEndian(b.AsSpan(5), Height);
-        return b;
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(1), Width);
+        BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(5), Height);
+        return bytes;
     }
 
     public static bool TryParse(ReadOnlySpan<byte> data, out ViewportHint hint)
