@@ -101,8 +101,7 @@ public sealed class SecureChannel
         ReadOnlySpan<byte> encrypted;
         byte[] payload;
 
-        ReadOnlySpan<byte> data = frame;
-        encrypted = data[(1 + 8)..];
+        encrypted = frame[(1 + 8)..];
         payload = _cipher.Decrypt(_key, encrypted, header);
         // Stream sequences must strictly increase. A duplicate or an older one is rejected after
         // it authenticates.
