@@ -106,16 +106,16 @@ public sealed class VideoSendStats
         lock (_gate)
         {
             var now = Stopwatch.GetTimestamp();
-            // The span is measured in milliseconds, so "seconds" holds milliseconds and the floor
+            // The span is measured in milliseconds, and the floor
             // of 1 keeps the division nonzero; bytes*8/ms gives kbps directly, e.g. 250,000 bytes
             // over 1,000 ms is 2,000 kbps.
-            var seconds = Math.Max(1, Stopwatch.GetElapsedTime(_windowStart, now).TotalMilliseconds);
+            var elapsedMs = Math.Max(1, Stopwatch.GetElapsedTime(_windowStart, now).TotalMilliseconds);
 
             var window = new VideoSendWindow(
                 ScreenUpdates: _updates, DroppedSending: _droppedSending, DroppedPace: _droppedPace,
                 Encoded: _encoded, KeyFrames: _keys,
                 EncodeAvgMs: Avg(_encodeSumUs, _encoded), EncodeMaxMs: (int)(_encodeMaxUs / 1000),
-                Kbps: (int)(_bytes * 8 / seconds), MaxFrameKb: _maxFrameBytes / 1024,
+                Kbps: (int)(_bytes * 8 / elapsedMs), MaxFrameKb: _maxFrameBytes / 1024,
                 Delivered: _delivered, Failed: _failed,
                 SendAvgMs: Avg(_sendSumUs, _delivered + _failed), SendMaxMs: (int)(_sendMaxUs / 1000),
                 Width: _width, Height: _height, Fps: _fps, TargetKbps: _targetKbps, BitrateChanges: _bitrateChanges);
