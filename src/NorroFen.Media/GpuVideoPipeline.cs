@@ -372,8 +372,8 @@ sealed partial class GpuVideoPipeline
     {
         private readonly IDirect3DDeviceContext _context;
         private readonly IDirect3DTexture2D _input;
-        private readonly IDirect3DTexture2D[] _ring = new IDirect3DTexture2D[4];
-        private readonly IDirect3DVideoProcessorOutputView[] _ringViews = new IDirect3DVideoProcessorOutputView[4];
+        private readonly IDirect3DTexture2D[] _ring = new IDirect3DTexture2D[NvRingSize];
+        private readonly IDirect3DVideoProcessorOutputView[] _ringViews = new IDirect3DVideoProcessorOutputView[NvRingSize];
         private readonly SemaphoreSlim _needInput = new(0);
         private readonly SemaphoreSlim _haveOutput = new(0);
         private readonly long _startTicks = Stopwatch.GetTimestamp();

@@ -299,19 +299,19 @@ public static partial class MfH264Decoder
                     case 1:                              // 비 IDR 조각
                         hasPicture = true;
                         break;
-                    case 5:                              // IDR 조각
+                    case H264Nal.Idr:                    // IDR 조각
                         // IDR slices, SPS and PPS must have a nonzero nal_ref_idc, while SEI,
                         // delimiters and fillers must have zero. A mismatch marks the data as not
                         // H.264.
                         if (nri == 0) return false;
                         hasPicture = true;
                         break;
-                    case 7:                              // SPS
-                    case 8:                              // PPS
+                    case H264Nal.Sps:                    // SPS
+                    case H264Nal.Pps:                    // PPS
                         if (nri == 0) return false;
                         break;
                     case 6:                              // SEI
-                    case 9:                              // AU 구분
+                    case H264Nal.Aud:                    // AU 구분
                     case 10:
                     case 11:
                     case 12:
