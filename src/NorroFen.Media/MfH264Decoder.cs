@@ -507,7 +507,7 @@ public static partial class MfH264Decoder
             try { pts = sample.SampleTime / 10; }
             catch (SharpGen.Runtime.SharpGenException) { pts = 0; }
             using IMFMediaBuffer buffer = sample.GetBufferByIndex(0);
-            using IMFDXGIBuffer? dxgi = ((ComObject)buffer).QueryInterfaceOrNull<IMFDXGIBuffer>();
+            using IMFDXGIBuffer? dxgi = buffer.QueryInterfaceOrNull<IMFDXGIBuffer>();
             // The GPU path is used only when the buffer is a DXGI surface and a device context
             // exists. Software output always goes through memory.
             return dxgi is not null && _context is not null
@@ -567,7 +567,7 @@ public static partial class MfH264Decoder
         {
             // IMF2DBuffer 가 있으면 그 스트라이드로 읽는다 — 아래에서 위로 쌓인(스트라이드가 음수인)
             // 출력은 다루지 않는다. 없으면 출력 형식의 기본 스트라이드로 읽는다.
-            using IMF2DBuffer? twoDimensional = ((ComObject)buffer).QueryInterfaceOrNull<IMF2DBuffer>();
+            using IMF2DBuffer? twoDimensional = buffer.QueryInterfaceOrNull<IMF2DBuffer>();
             if (twoDimensional is not null)
             {
                 twoDimensional.Lock2D(out nint scan0, out int pitch);
