@@ -420,10 +420,8 @@ sealed partial class GpuVideoPipeline
         private void Initialize(IDirect3DDevice device, uint adapterVendorId,
             int sourceWidth, int sourceHeight, int outWidth, int outHeight, int bitrateKbps)
         {
-            IDirect3DDeviceContext context = _context;
-            IDirect3DTexture2D input = _input;
             _videoDevice = device.QueryInterface<IDirect3DVideoDevice>();
-            _videoContext = context.QueryInterface<IDirect3DVideoContext>();
+            _videoContext = _context.QueryInterface<IDirect3DVideoContext>();
 
             var contentDescription = new VideoProcessorContentDescription
             {
@@ -458,7 +456,7 @@ sealed partial class GpuVideoPipeline
                 Nominal_Range = 1
             });
 
-            _inputView = _videoDevice.CreateVideoProcessorInputView(input, _enumerator, new VideoProcessorInputViewDescription
+            _inputView = _videoDevice.CreateVideoProcessorInputView(_input, _enumerator, new VideoProcessorInputViewDescription
             {
                 FourCC = 0,
                 ViewDimension = VideoProcessorInputViewDimension.Texture2D,
