@@ -13,23 +13,6 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.MediaFoundation;
 using Vortice.Mathematics;
-using IDirect3DDevice = Vortice.Direct3D11.ID3D11Device;
-using IDirect3DDeviceContext = Vortice.Direct3D11.ID3D11DeviceContext;
-using IDirect3DTexture2D = Vortice.Direct3D11.ID3D11Texture2D;
-using IDirect3DVideoDevice = Vortice.Direct3D11.ID3D11VideoDevice;
-using IDirect3DVideoContext = Vortice.Direct3D11.ID3D11VideoContext;
-using IDirect3DVideoProcessor = Vortice.Direct3D11.ID3D11VideoProcessor;
-using IDirect3DVideoProcessorEnumerator = Vortice.Direct3D11.ID3D11VideoProcessorEnumerator;
-using IDirect3DVideoProcessorInputView = Vortice.Direct3D11.ID3D11VideoProcessorInputView;
-using IDirect3DVideoProcessorOutputView = Vortice.Direct3D11.ID3D11VideoProcessorOutputView;
-using IDxgiAdapter1 = Vortice.DXGI.IDXGIAdapter1;
-using IDxgiFactory1 = Vortice.DXGI.IDXGIFactory1;
-using IDxgiOutput = Vortice.DXGI.IDXGIOutput;
-using IDxgiOutput1 = Vortice.DXGI.IDXGIOutput1;
-using IDxgiOutputDuplication = Vortice.DXGI.IDXGIOutputDuplication;
-using IDxgiResource = Vortice.DXGI.IDXGIResource;
-using IDxgiSurface1 = Vortice.DXGI.IDXGISurface1;
-using WinApiRect = Vortice.RawRect;
 
 namespace NorroFen.Media;
 
@@ -50,13 +33,13 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
             : new InvalidOperationException("하드웨어 H.264 인코더를 열지 못했습니다." + detail);
     }
 
-    private static (IDxgiAdapter1? Adapter, IDxgiOutput? Output) FindOutput(IDxgiFactory1 factory, string? deviceName)
+    private static (IDXGIAdapter1? Adapter, IDXGIOutput? Output) FindOutput(IDXGIFactory1 factory, string? deviceName)
     {
         // Outputs and adapters that do not match are disposed at once, so only the returned pair
         // stays alive.
-        for (uint adapterIndex = 0; factory.EnumAdapters1(adapterIndex, out IDxgiAdapter1 adapter).Success; adapterIndex++)
+        for (uint adapterIndex = 0; factory.EnumAdapters1(adapterIndex, out IDXGIAdapter1 adapter).Success; adapterIndex++)
         {
-            for (uint outputIndex = 0; adapter.EnumOutputs(outputIndex, out IDxgiOutput output).Success; outputIndex++)
+            for (uint outputIndex = 0; adapter.EnumOutputs(outputIndex, out IDXGIOutput output).Success; outputIndex++)
             {
                 OutputDescription description = output.Description;
                 // 이름이 없으면 데스크톱 좌표의 원점에 놓인 주 모니터를 고른다
@@ -78,10 +61,10 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
         InputDesktop.FollowOnCurrentThread();
 
         MediaFactory.MFStartup(false).CheckError();
-        using IDxgiFactory1 factory = DXGI.CreateDXGIFactory1<IDxgiFactory1>();
+        using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
 
-        IDxgiAdapter1? adapter = null;
-        IDxgiOutput? output = null;
+        IDXGIAdapter1? adapter = null;
+        IDXGIOutput? output = null;
         if (deviceName != null)
         {
             // 호출자가 고른 모니터 — 어느 GPU에 붙어 있든 그 GPU 위에 중복 캡처를 만든다.
@@ -103,9 +86,9 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
         using (adapter)
         using (output)
         {
-            IDirect3DDevice? device = null;
-            IDirect3DDeviceContext? context = null;
-            IDxgiOutputDuplication? duplication = null;
+            ID3D11Device? device = null;
+            ID3D11DeviceContext? context = null;
+            IDXGIOutputDuplication? duplication = null;
             try
             {
                 D3D11.D3D11CreateDevice(
@@ -123,12 +106,12 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
                 using (ID3D11Multithread mt = device.QueryInterface<ID3D11Multithread>())
                     mt.SetMultithreadProtected(true);
 
-                using var output1 = output.QueryInterface<IDxgiOutput1>();
+                using var output1 = output.QueryInterface<IDXGIOutput1>();
                 duplication = output1.DuplicateOutput(device);
                 OutduplDescription description = duplication.Description;
                 ModeDescription mode = description.ModeDescription;
 
-                WinApiRect bounds = output.Description.DesktopCoordinates;
+                RawRect bounds = output.Description.DesktopCoordinates;
                 // The capture size comes from the duplication's mode, while the origin comes from
                 // the output's desktop rectangle and is used for cursor placement.
                 return new GpuVideoPipeline(device, context, duplication, adapter.Description1.VendorId,
@@ -152,7 +135,7 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
 
         // Negative timeouts are clamped to 0 (poll) before the cast to uint, which would otherwise
         // wrap to a huge wait.
-        Result result = _duplication.AcquireNextFrame((uint)Math.Max(0, timeoutMs), out OutduplFrameInfo frameInfo, out IDxgiResource? resource);
+        Result result = _duplication.AcquireNextFrame((uint)Math.Max(0, timeoutMs), out OutduplFrameInfo frameInfo, out IDXGIResource? resource);
         // A timeout means the desktop did not change. AccessLost means the duplication must be
         // recreated by the caller. Any other failure counts as unavailable.
         if (result.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code) return DuplicationStatus.NoChange;
@@ -164,7 +147,7 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
             // 새 화면 없이 커서만 바뀐 프레임(LastPresentTime=0)은 원본을 덮어쓰지 않는다
             if (resource != null && (frameInfo.LastPresentTime != 0 || !_haveImage))
             {
-                using var texture = resource.QueryInterface<IDirect3DTexture2D>();
+                using var texture = resource.QueryInterface<ID3D11Texture2D>();
                 _context.CopyResource(_clean, texture);
                 _haveImage = true;
             }
@@ -195,8 +178,8 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
     internal static GpuVideoPipeline CreateOffscreen(int width, int height)
     {
         MediaFactory.MFStartup(false).CheckError();
-        using IDxgiFactory1 factory = DXGI.CreateDXGIFactory1<IDxgiFactory1>();
-        factory.EnumAdapters1(0, out IDxgiAdapter1? adapter).CheckError();
+        using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        factory.EnumAdapters1(0, out IDXGIAdapter1? adapter).CheckError();
         using (adapter)
         {
             D3D11.D3D11CreateDevice(
@@ -204,9 +187,9 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
                 DriverType.Unknown,
                 DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
                 new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 },
-                out IDirect3DDevice device,
+                out ID3D11Device device,
                 out _,
-                out IDirect3DDeviceContext context).CheckError();
+                out ID3D11DeviceContext context).CheckError();
 
             try
             {
@@ -288,7 +271,7 @@ public sealed partial class GpuVideoPipeline : IVideoPipeline, IDisposable
             if (iconInfo.Color != 0) NativeMethods.DeleteObject(iconInfo.Color);
         }
 
-        using IDxgiSurface1 surface = _composite.QueryInterface<IDxgiSurface1>();
+        using IDXGISurface1 surface = _composite.QueryInterface<IDXGISurface1>();
         // GetDC needs the texture to be created with GdiCompatible. Between GetDC and ReleaseDC,
         // D3D must not use the surface.
         nint dc = surface.GetDC(false);
@@ -317,22 +300,22 @@ sealed partial class GpuVideoPipeline
 
     private static readonly TimeSpan EventTimeout = TimeSpan.FromMilliseconds(500);
 
-    private readonly IDirect3DDevice _device;
-    private readonly IDirect3DDeviceContext _context;
-    private readonly IDxgiOutputDuplication? _duplication;
+    private readonly ID3D11Device _device;
+    private readonly ID3D11DeviceContext _context;
+    private readonly IDXGIOutputDuplication? _duplication;
     private readonly uint _adapterVendorId;
     private readonly int _originX;
     private readonly int _originY;
 
-    private readonly IDirect3DTexture2D _clean;       // DWM BGRA 원본
-    private readonly IDirect3DTexture2D _composite;   // 커서를 그려 넣은 작업본
+    private readonly ID3D11Texture2D _clean;       // DWM BGRA 원본
+    private readonly ID3D11Texture2D _composite;   // 커서를 그려 넣은 작업본
     private readonly bool _showCursor;
     private bool _haveImage;
 
     private Encoder? _encoder;
 
-    private GpuVideoPipeline(IDirect3DDevice device, IDirect3DDeviceContext context,
-        IDxgiOutputDuplication? duplication, uint adapterVendorId, int originX, int originY, int width, int height, bool showCursor)
+    private GpuVideoPipeline(ID3D11Device device, ID3D11DeviceContext context,
+        IDXGIOutputDuplication? duplication, uint adapterVendorId, int originX, int originY, int width, int height, bool showCursor)
     {
         _showCursor = showCursor;
         _device = device;
@@ -370,19 +353,19 @@ sealed partial class GpuVideoPipeline
 {
     private sealed partial class Encoder : IDisposable
     {
-        private readonly IDirect3DDeviceContext _context;
-        private readonly IDirect3DTexture2D _input;
-        private readonly IDirect3DTexture2D[] _ring = new IDirect3DTexture2D[NvRingSize];
-        private readonly IDirect3DVideoProcessorOutputView[] _ringViews = new IDirect3DVideoProcessorOutputView[NvRingSize];
+        private readonly ID3D11DeviceContext _context;
+        private readonly ID3D11Texture2D _input;
+        private readonly ID3D11Texture2D[] _ring = new ID3D11Texture2D[NvRingSize];
+        private readonly ID3D11VideoProcessorOutputView[] _ringViews = new ID3D11VideoProcessorOutputView[NvRingSize];
         private readonly SemaphoreSlim _needInput = new(0);
         private readonly SemaphoreSlim _haveOutput = new(0);
         private readonly long _startTicks = Stopwatch.GetTimestamp();
 
-        private IDirect3DVideoDevice? _videoDevice;
-        private IDirect3DVideoContext? _videoContext;
-        private IDirect3DVideoProcessorEnumerator? _enumerator;
-        private IDirect3DVideoProcessor? _processor;
-        private IDirect3DVideoProcessorInputView? _inputView;
+        private ID3D11VideoDevice? _videoDevice;
+        private ID3D11VideoContext? _videoContext;
+        private ID3D11VideoProcessorEnumerator? _enumerator;
+        private ID3D11VideoProcessor? _processor;
+        private ID3D11VideoProcessorInputView? _inputView;
         private IMFDXGIDeviceManager? _deviceManager;
         private IMFTransform? _transform;
         private ICodecApi? _codec;
@@ -396,7 +379,7 @@ sealed partial class GpuVideoPipeline
 
         public string TuningReport { get; private set; } = string.Empty;
 
-        public Encoder(IDirect3DDevice device, IDirect3DDeviceContext context, IDirect3DTexture2D input,
+        public Encoder(ID3D11Device device, ID3D11DeviceContext context, ID3D11Texture2D input,
             uint adapterVendorId,
             int sourceWidth, int sourceHeight, int outWidth, int outHeight, int bitrateKbps, EncoderTuning tuning)
         {
@@ -417,11 +400,11 @@ sealed partial class GpuVideoPipeline
             }
         }
 
-        private void Initialize(IDirect3DDevice device, uint adapterVendorId,
+        private void Initialize(ID3D11Device device, uint adapterVendorId,
             int sourceWidth, int sourceHeight, int outWidth, int outHeight, int bitrateKbps)
         {
-            _videoDevice = device.QueryInterface<IDirect3DVideoDevice>();
-            _videoContext = _context.QueryInterface<IDirect3DVideoContext>();
+            _videoDevice = device.QueryInterface<ID3D11VideoDevice>();
+            _videoContext = _context.QueryInterface<ID3D11VideoContext>();
 
             var contentDescription = new VideoProcessorContentDescription
             {
@@ -480,7 +463,7 @@ sealed partial class GpuVideoPipeline
             };
             for (int i = 0; i < NvRingSize; i++)
             {
-                IDirect3DTexture2D texture = device.CreateTexture2D(outputTextureDescription);
+                ID3D11Texture2D texture = device.CreateTexture2D(outputTextureDescription);
                 _ring[i] = texture;
                 _ringViews[i] = _videoDevice.CreateVideoProcessorOutputView(texture, _enumerator, new VideoProcessorOutputViewDescription
                 {
@@ -529,7 +512,7 @@ sealed partial class GpuVideoPipeline
             // The force flag is set just before the sample it should apply to is submitted.
             if (forceKeyFrame) CodecApi.Set(_codec!, CodecApi.ForceKeyFrame, 1u);
 
-            using IMFMediaBuffer buffer = MediaFactory.MFCreateDXGISurfaceBuffer(typeof(IDirect3DTexture2D).GUID, _ring[index], 0, false);
+            using IMFMediaBuffer buffer = MediaFactory.MFCreateDXGISurfaceBuffer(typeof(ID3D11Texture2D).GUID, _ring[index], 0, false);
             using IMFSample inputSample = MediaFactory.MFCreateSample();
             inputSample.AddBuffer(buffer);
             // Sample time is in 100-nanosecond units (TimeSpan ticks) counted from encoder creation.
