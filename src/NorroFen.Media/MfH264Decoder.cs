@@ -299,19 +299,19 @@ public static partial class MfH264Decoder
                     case 1:                              // 비 IDR 조각
                         hasPicture = true;
                         break;
-                    case 5:                              // IDR 조각
+                    case H264Nal.Idr:                    // IDR 조각
                         // IDR slices, SPS and PPS must have a nonzero nal_ref_idc, while SEI,
                         // delimiters and fillers must have zero. A mismatch marks the data as not
                         // H.264.
                         if (nri == 0) return false;
                         hasPicture = true;
                         break;
-                    case 7:                              // SPS
-                    case 8:                              // PPS
+                    case H264Nal.Sps:                    // SPS
+                    case H264Nal.Pps:                    // PPS
                         if (nri == 0) return false;
                         break;
                     case 6:                              // SEI
-                    case 9:                              // AU 구분
+                    case H264Nal.Aud:                    // AU 구분
                     case 10:
                     case 11:
                     case 12:
@@ -507,7 +507,7 @@ public static partial class MfH264Decoder
             try { pts = sample.SampleTime / 10; }
             catch (SharpGen.Runtime.SharpGenException) { pts = 0; }
             using IMFMediaBuffer buffer = sample.GetBufferByIndex(0);
-            using IMFDXGIBuffer? dxgi = ((ComObject)buffer).QueryInterfaceOrNull<IMFDXGIBuffer>();
+            using IMFDXGIBuffer? dxgi = buffer.QueryInterfaceOrNull<IMFDXGIBuffer>();
             // The GPU path is used only when the buffer is a DXGI surface and a device context
             // exists. Software output always goes through memory.
             return dxgi is not null && _context is not null
@@ -567,7 +567,7 @@ public static partial class MfH264Decoder
         {
             // IMF2DBuffer 가 있으면 그 스트라이드로 읽는다 — 아래에서 위로 쌓인(스트라이드가 음수인)
             // 출력은 다루지 않는다. 없으면 출력 형식의 기본 스트라이드로 읽는다.
-            using IMF2DBuffer? twoDimensional = ((ComObject)buffer).QueryInterfaceOrNull<IMF2DBuffer>();
+            using IMF2DBuffer? twoDimensional = buffer.QueryInterfaceOrNull<IMF2DBuffer>();
             if (twoDimensional is not null)
             {
                 twoDimensional.Lock2D(out nint scan0, out int pitch);
