@@ -415,8 +415,8 @@ public sealed class AgentClipboardService(
             return;
         }
         // Over the limit only counts and bytes are offered, never paths.
-        var item = size.OverLimit ? Array.Empty<string>() : files;
-        var message = new ClipFilesOffer(item, size.Items, size.Bytes, size.OverLimit);
+        var paths = size.OverLimit ? Array.Empty<string>() : files;
+        var message = new ClipFilesOffer(paths, size.Items, size.Bytes, size.OverLimit);
         if (!ClipCodec.TryEncode(message, out _)) // 인코딩할 수 없으면(긴 경로 목록) 초과로 보낸다.
             message = new ClipFilesOffer(Array.Empty<string>(), size.Items, size.Bytes, true);
         await TrySendAsync(message).ConfigureAwait(false);

@@ -48,7 +48,7 @@ public static class ClipCodec
                 w.Bool(o.OverLimit);
                 w.Int(o.Paths.Count);
                 // Each path is written with its own length prefix after the count.
-                foreach (var id in o.Paths) w.Str(id);
+                foreach (var path in o.Paths) w.Str(path);
                 break;
 
             case ClipRemoteChanged r:

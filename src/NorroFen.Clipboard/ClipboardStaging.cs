@@ -48,12 +48,12 @@ public sealed class ClipboardStaging : IDisposable
     public static int SweepStale(string parent, TimeSpan maxAge, DateTime nowUtc)
     {
         ArgumentNullException.ThrowIfNull(parent);
-        string[] deep;
+        string[] subdirectories;
         try
         {
             if (!Directory.Exists(parent))
                 return 0;
-            deep = Directory.GetDirectories(parent);
+            subdirectories = Directory.GetDirectories(parent);
         }
         catch (Exception ex) when (FileErrors.IsFileSystemError(ex))
         {
@@ -61,7 +61,7 @@ public sealed class ClipboardStaging : IDisposable
         }
 
         var removed = 0;
-        foreach (var dir in deep)
+        foreach (var dir in subdirectories)
         {
             try
             {

@@ -104,7 +104,7 @@ public sealed class ManagerClipboard : IAsyncDisposable
 
     private Task ApplySyncAsync(bool sync, bool force)
     {
-        CancellationTokenSource? staged;
+        CancellationTokenSource? paste;
         CancellationTokenSource? prefetch;
         lock (_gate)
         {
@@ -116,17 +116,17 @@ public sealed class ManagerClipboard : IAsyncDisposable
             if (!sync)
             {
                 prefetch = TakePrefetchLocked();
-                staged = _pasteCts;
+                paste = _pasteCts;
             }
             else
             {
                 prefetch = null;
-                staged = null;
+                paste = null;
             }
         }
         // 끄는 순간 진행 중 받기와 붙여넣기를 멈춘다.
         CancelQuietly(prefetch);
-        CancelQuietly(staged);
+        CancelQuietly(paste);
         return RunInQueueAsync(() =>
         {
             // _sentSync tracks what the remote was last told; clearing _lastText only on a real
