@@ -292,7 +292,7 @@ public sealed class ManagerClipboard : IAsyncDisposable
         // 로컬 절대경로 형태가 아니면 받아오지 않는다 — 원격이 보낸 값을 그대로
         // 믿지 않는다.
         if (!offer.Paths.All(static p =>
-                NorroFen.FileTransfer.FileNames.TryNormalizeLocalPath(p, out _)))
+                FileNames.TryNormalizeLocalPath(p, out _)))
         {
             RaiseFilesUnsupported();
             return;
@@ -508,7 +508,7 @@ public sealed class ManagerClipboard : IAsyncDisposable
             {
                 top = ClipboardStaging.TopLevelEntries(slot);
             }
-            catch (Exception ex) when (NorroFen.FileTransfer.FileErrors.IsFileSystemError(ex))
+            catch (Exception ex) when (FileErrors.IsFileSystemError(ex))
             {
                 top = Array.Empty<string>();
             }
@@ -738,10 +738,10 @@ public sealed class ManagerClipboard : IAsyncDisposable
                     files, _limits.MaxFileItems, _limits.MaxFileBytes),
                 CancellationToken.None).ConfigureAwait(false);
         }
-        catch (Exception ex) when (NorroFen.FileTransfer.FileErrors.IsFileSystemError(ex))
+        catch (Exception ex) when (FileErrors.IsFileSystemError(ex))
         {
             return new PasteOutcome(false,
-                $"복사한 파일을 읽을 수 없습니다: {NorroFen.FileTransfer.FileErrors.Describe(NorroFen.FileTransfer.FileErrors.Classify(ex))}");
+                $"복사한 파일을 읽을 수 없습니다: {FileErrors.Describe(FileErrors.Classify(ex))}");
         }
         if (selection.OverLimit)
         {
