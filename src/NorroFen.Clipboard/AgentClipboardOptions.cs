@@ -2,7 +2,7 @@ using NorroFen.FileTransfer;
 namespace NorroFen.Clipboard;
 
 /// <summary>
-/// {@link AgentClipboardService} 설정. 공유 가능 여부, 비활성 문구, 상한과 스테이징 위치를 담는다.
+/// <see cref="AgentClipboardService"/> 설정. 공유 가능 여부, 비활성 문구, 상한과 스테이징 위치를 담는다.
 /// </summary>
 public sealed class AgentClipboardOptions
 {

@@ -7,10 +7,10 @@ namespace NorroFen.Clipboard;
 
 /// <summary>
 /// 클립보드 패스스루의 Agent 쪽. 별도 스트림 하나로 텍스트와 파일을 양방향으로 주고받으며, 공유는 Controller 의
-/// {@code config} 로 켜고 끈다. 끌 때는 넣은 값을 비우고 파일 스테이징도 지운다.
-/// <para>파일은 {@link ClipboardStaging} 슬롯으로 받은 뒤 클립보드에 건다. 다른 프로그램이 클립보드를 잡고 있으면
-/// 다시 시도하지 않고 {@code ClipReply.code} 로 알린다. {@link OnFrame} 은 수신 경로에서 불리므로 여기서 클립보드를
-/// 부르지 않고 작업을 직렬 채널 {@code _work} 로 보낸다(텍스트는 {@link TextCoalescing.Supersede} 로 합침).</para>
+/// <see cref="ClipConfig"/> 로 켜고 끈다. 끌 때는 넣은 값을 비우고 파일 스테이징도 지운다.
+/// <para>파일은 <see cref="ClipboardStaging"/> 슬롯으로 받은 뒤 클립보드에 건다. 다른 프로그램이 클립보드를 잡고 있으면
+/// 다시 시도하지 않고 <see cref="ClipReply.Code"/> 로 알린다. <see cref="OnFrame"/> 은 수신 경로에서 불리므로 여기서 클립보드를
+/// 부르지 않고 작업을 직렬 채널 <c>_work</c> 로 보낸다(텍스트는 <see cref="TextCoalescing.Supersede"/> 로 합침).</para>
 /// </summary>
 public sealed class AgentClipboardService(
     Func<IClipboardAccess>? clipboardFactory,
@@ -144,7 +144,7 @@ public sealed class AgentClipboardService(
     }
 
     /// <summary>
-    /// 공유 on/off. Agent 쪽의 게이트는 {@code AgentClipboardOptions} 이다.
+    /// 공유 on/off. Agent 쪽의 게이트는 <see cref="AgentClipboardOptions"/> 이다.
     /// </summary>
     private async Task OnConfigAsync(ClipConfig config)
     {

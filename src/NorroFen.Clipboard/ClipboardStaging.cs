@@ -7,7 +7,7 @@ namespace NorroFen.Clipboard;
 /// 파일 붙여넣기 스테이징. Agent 가 세션마다 한 번 만들고 끌 때 통째로 지운다. 붙여넣기 한 건마다 새 슬롯
 /// ([1], [2], …)을 다운로드 목적지로 만들고, 받은 뒤 탑레벨 이름으로 CF_HDROP 을 건다 — 슬롯마다 목적지가 달라
 /// 붙여넣기끼리 겹치지 않는다.
-/// <para>세션 시작({@link CreateSession})의 정리 스윕은 부모 아래에서 <see cref="StaleAge"/> 이상 지난 폴더를
+/// <para>세션 시작(<see cref="CreateSession"/>)의 정리 스윕은 부모 아래에서 <see cref="StaleAge"/> 이상 지난 폴더를
 /// 지운다.</para>
 /// </summary>
 public sealed class ClipboardStaging : IDisposable

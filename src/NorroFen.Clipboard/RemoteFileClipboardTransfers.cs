@@ -2,7 +2,7 @@ using NorroFen.FileTransfer;
 namespace NorroFen.Clipboard;
 
 /// <summary>
-/// {@link RemoteFileClient} 에 얹는 {@link IClipboardTransfers} 어댑터. 클립보드 파일 전송을 같은 파일 스트림
+/// <see cref="RemoteFileClient"/> 에 얹는 <see cref="IClipboardTransfers"/> 어댑터. 클립보드 파일 전송을 같은 파일 스트림
 /// 클라이언트로 보낸다.
 /// </summary>
 public sealed class RemoteFileClipboardTransfers(RemoteFileClient files) : IClipboardTransfers
