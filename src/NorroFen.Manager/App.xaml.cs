@@ -96,13 +96,13 @@ public partial class App : Application
             enteredManually = token is null;
             if (token is null)
             {
-                var login_window = CreateLoginWindow();
-                if (login_window.ShowDialog() != true) { Shutdown(); return; }
-                token = login_window.Token!;
-                username = login_window.Username;
-                password = login_window.Password;
-                authServerUrl = login_window.AuthServerUrl;
-                signalingUrl = login_window.SignalingUrl;
+                var loginWindow = CreateLoginWindow();
+                if (loginWindow.ShowDialog() != true) { Shutdown(); return; }
+                token = loginWindow.Token!;
+                username = loginWindow.Username;
+                password = loginWindow.Password;
+                authServerUrl = loginWindow.AuthServerUrl;
+                signalingUrl = loginWindow.SignalingUrl;
             }
 
             // 토큰은 같은 계정으로 다시 받아 갱신한다.
