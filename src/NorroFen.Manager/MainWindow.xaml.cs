@@ -1048,7 +1048,7 @@ public partial class MainWindow : Window
         var clocks = new List<TileClock>(visible.Count);
         // Below 500 ms output, dropped requests are re-asked after PreviewReaskMs (1000 ms) so
         // fast refresh does not stall on a lost request.
-        var fastOutput = ui.PreviewIntervalMs < 500;
+        var fastOutput = ui.PreviewIntervalMs < PreviewRefresh.LegacyAgentMinMs;
         foreach (var tile in visible)
         {
             var subscribed = previews.TryGetValue(tile.Slot, out var subscription);
@@ -1057,7 +1057,7 @@ public partial class MainWindow : Window
             var inFlight = subscribed && subscription.IsRequestInFlight;
             // Subscriptions flagged NeedsLegacyFloor get a 500 ms minimum gap, whatever the
             // configured interval.
-            var floorMs = subscribed && subscription.NeedsLegacyFloor ? 500 : 0;
+            var floorMs = subscribed && subscription.NeedsLegacyFloor ? PreviewRefresh.LegacyAgentMinMs : 0;
             // A request still in flight after PreviewResponseTimeoutMs (6000 ms) marks the tile
             // "응답 없음" and drops the subscription outright instead of parking it. A RequestSentMs
             // of 0 means no request has been sent yet, so it is never treated as a timeout.
@@ -1181,8 +1181,8 @@ public partial class MainWindow : Window
         var count = ui.TilesPerRow;
         TilesPerRowBox.Text = count.ToString(CultureInfo.InvariantCulture);
         // These limits must match the range TilesPerRow accepts: 2 to 8 tiles per row.
-        TilesPerRowUpButton.IsEnabled = count < 8;
-        TilesPerRowDownButton.IsEnabled = count > 2;
+        TilesPerRowUpButton.IsEnabled = count < TilesPerRow.Max;
+        TilesPerRowDownButton.IsEnabled = count > TilesPerRow.Min;
     }
 
     private void CommitTilesPerRowText()
