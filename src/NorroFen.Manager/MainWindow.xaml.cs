@@ -1523,7 +1523,7 @@ public partial class MainWindow : Window
 
     private void OnLogoutClicked(object sender, RoutedEventArgs e)
     {
-        if (AppDialog.Show(this, LogoutPrompt.Message(sessions.Count), "로그아웃",
+        if (AppDialog.Show(this, LogoutPrompt.Message(sessions.Count), LogoutPrompt.Title,
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
             LogoutRequested?.Invoke(this, EventArgs.Empty);
     }
@@ -1544,7 +1544,7 @@ public partial class MainWindow : Window
         // 사용자가 닫을 때만 종료를 확인한다 — OS 세션 종료나 앱 종료 중에는 묻지 않는다.
         if (!exitConfirmed && !sessionEnding && !Dispatcher.HasShutdownStarted)
         {
-            if (AppDialog.Show(this, ExitPrompt.Message(sessions.Count), "LandaRia Manager 종료",
+            if (AppDialog.Show(this, ExitPrompt.Message(sessions.Count), ExitPrompt.Title,
                     MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 e.Cancel = true;
