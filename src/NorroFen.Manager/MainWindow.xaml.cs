@@ -121,10 +121,9 @@ public partial class MainWindow : Window
         try
         {
             if (!quiet) SetStatus("목록 불러오는 중…", "WarnBrush");
-            var baseUrl = webBaseUrl;
             DeviceOverview overview;
             DeviceSlotInfo[] slots;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
             {
                 overview = await api.GetOverviewAsync();
                 // 한도를 넘은 슬롯은 숨긴다.
@@ -619,8 +618,7 @@ public partial class MainWindow : Window
         // 리스트 탭이면 목록의 선택을, 아니면 타일 선택을 쓴다.
         if (!ReferenceEquals(Tabs.SelectedItem, ListTab))
             return [.. tiles.Where(t => t.IsSelected)];
-        List<MonitorTile> picked = [.. SlotList.SelectedItems.OfType<MonitorTile>()];
-        return picked;
+        return [.. SlotList.SelectedItems.OfType<MonitorTile>()];
     }
 
     // -- 번호 바꾸기(리스트/모니터 공용): 1~N 을 재할당한다 ------------------------------
@@ -887,8 +885,7 @@ public partial class MainWindow : Window
         reordering = true;
         try
         {
-            var baseUrl = webBaseUrl;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
                 await api.ReorderAsync(order);
         }
         catch (Exception ex)
@@ -917,8 +914,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         try
         {
-            var baseUrl = webBaseUrl;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
             {
                 if (!await api.RenameAsync(tile.Slot, dialog.NewName))
                 {
