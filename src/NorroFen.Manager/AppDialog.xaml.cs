@@ -77,7 +77,7 @@ public partial class AppDialog : Window
                 IsCancel = result == _result,
             };
             // AccentButton(주황)는 긍정(OK/예)에만. 부정·보류(아니요 등)·취소는 GhostButton(회색) —
-            // "아니요"로 데이터가 지워지는 파괴적 대화상자에서 기본(주황) 강조가 '긍정'으로 오해됐다(시행3).
+            // "아니요"로 데이터가 지워지는 파괴적 대화상자에서 기본(주황) 강조가 '긍정'으로 오해됐다.
             var isPositive = result == MessageBoxResult.OK || result == MessageBoxResult.Yes;
             button.SetResourceReference(StyleProperty, isPositive ? "AccentButton" : "GhostButton");
             // Records the clicked result before closing; ShowDialog returns after this handler, so
