@@ -6,7 +6,7 @@ using NorroFen.FileTransfer;
 namespace NorroFen.Manager;
 
 /// <summary>
-/// 전송 목록의 한 줄. <see cref="TransferWindow"/>이 소유해 UI 스레드에서 채워지고 바뀌고 지워진다.
+/// 전송 목록의 한 줄. <see cref="FileTransferWindow"/>이 소유해 UI 스레드에서 채워지고 바뀌고 지워진다.
 /// </summary>
 public sealed class TransferRow : INotifyPropertyChanged
 {
