@@ -896,8 +896,8 @@ public partial class MainWindow : Window
         }
 
         // 조종 중 창은 없으므로(위에서 검사) 타일과 그 미리보기 스트림을 모두 비우고 새로고침한다.
-        foreach (var tile in tiles.Select(t => t.Slot).ToArray())
-            DropSubscription(tile);
+        foreach (var slot in tiles.Select(t => t.Slot).ToArray())
+            DropSubscription(slot);
         tiles.Clear();
 
         // reordering must be cleared before LoadSlotsAsync, which returns immediately while it is
