@@ -691,8 +691,8 @@ public partial class MainWindow : Window
 
         // 선택된 것이 있으면(2대 맞바꾸기 포함) 그 전부가 대상, 없으면 우클릭한 타일 한 대.
         var targets = picked.Count > 0 ? picked : [tile];
-        var selected = targets.Any(t => registeredSlots.Contains(t.Slot) && t.ListedOnline);
-        var system = new MenuItem { Header = "시스템 명령", IsEnabled = selected };
+        var anyOnline = targets.Any(t => registeredSlots.Contains(t.Slot) && t.ListedOnline);
+        var system = new MenuItem { Header = "시스템 명령", IsEnabled = anyOnline };
         var restart = new MenuItem { Header = "재부팅…" };
         restart.Click += async (_, _) =>
             await SendSystemCommandAsync(targets, Core.SystemAction.Reboot);
