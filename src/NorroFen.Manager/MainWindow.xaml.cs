@@ -121,10 +121,9 @@ public partial class MainWindow : Window
         try
         {
             if (!quiet) SetStatus("목록 불러오는 중…", "WarnBrush");
-            var baseUrl = webBaseUrl;
             DeviceOverview overview;
             DeviceSlotInfo[] slots;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
             {
                 overview = await api.GetOverviewAsync();
                 // 한도를 넘은 슬롯은 숨긴다.
@@ -619,8 +618,7 @@ public partial class MainWindow : Window
         // 리스트 탭이면 목록의 선택을, 아니면 타일 선택을 쓴다.
         if (!ReferenceEquals(Tabs.SelectedItem, ListTab))
             return [.. tiles.Where(t => t.IsSelected)];
-        List<MonitorTile> picked = [.. SlotList.SelectedItems.OfType<MonitorTile>()];
-        return picked;
+        return [.. SlotList.SelectedItems.OfType<MonitorTile>()];
     }
 
     // -- 번호 바꾸기(리스트/모니터 공용): 1~N 을 재할당한다 ------------------------------
@@ -693,8 +691,8 @@ public partial class MainWindow : Window
 
         // 선택된 것이 있으면(2대 맞바꾸기 포함) 그 전부가 대상, 없으면 우클릭한 타일 한 대.
         var targets = picked.Count > 0 ? picked : [tile];
-        var selected = targets.Any(t => registeredSlots.Contains(t.Slot) && t.ListedOnline);
-        var system = new MenuItem { Header = "시스템 명령", IsEnabled = selected };
+        var anyOnline = targets.Any(t => registeredSlots.Contains(t.Slot) && t.ListedOnline);
+        var system = new MenuItem { Header = "시스템 명령", IsEnabled = anyOnline };
         var restart = new MenuItem { Header = "재부팅…" };
         restart.Click += async (_, _) =>
             await SendSystemCommandAsync(targets, Core.SystemAction.Reboot);
@@ -887,8 +885,7 @@ public partial class MainWindow : Window
         reordering = true;
         try
         {
-            var baseUrl = webBaseUrl;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
                 await api.ReorderAsync(order);
         }
         catch (Exception ex)
@@ -899,8 +896,8 @@ public partial class MainWindow : Window
         }
 
         // 조종 중 창은 없으므로(위에서 검사) 타일과 그 미리보기 스트림을 모두 비우고 새로고침한다.
-        foreach (var tile in tiles.Select(t => t.Slot).ToArray())
-            DropSubscription(tile);
+        foreach (var slot in tiles.Select(t => t.Slot).ToArray())
+            DropSubscription(slot);
         tiles.Clear();
 
         // reordering must be cleared before LoadSlotsAsync, which returns immediately while it is
@@ -917,8 +914,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         try
         {
-            var baseUrl = webBaseUrl;
-            using (var api = new DeviceApiClient(baseUrl, await authToken.GetAsync()))
+            using (var api = new DeviceApiClient(webBaseUrl, await authToken.GetAsync()))
             {
                 if (!await api.RenameAsync(tile.Slot, dialog.NewName))
                 {
@@ -1048,7 +1044,7 @@ public partial class MainWindow : Window
         var clocks = new List<TileClock>(visible.Count);
         // Below 500 ms output, dropped requests are re-asked after PreviewReaskMs (1000 ms) so
         // fast refresh does not stall on a lost request.
-        var fastOutput = ui.PreviewIntervalMs < 500;
+        var fastOutput = ui.PreviewIntervalMs < PreviewRefresh.LegacyAgentMinMs;
         foreach (var tile in visible)
         {
             var subscribed = previews.TryGetValue(tile.Slot, out var subscription);
@@ -1057,7 +1053,7 @@ public partial class MainWindow : Window
             var inFlight = subscribed && subscription.IsRequestInFlight;
             // Subscriptions flagged NeedsLegacyFloor get a 500 ms minimum gap, whatever the
             // configured interval.
-            var floorMs = subscribed && subscription.NeedsLegacyFloor ? 500 : 0;
+            var floorMs = subscribed && subscription.NeedsLegacyFloor ? PreviewRefresh.LegacyAgentMinMs : 0;
             // A request still in flight after PreviewResponseTimeoutMs (6000 ms) marks the tile
             // "응답 없음" and drops the subscription outright instead of parking it. A RequestSentMs
             // of 0 means no request has been sent yet, so it is never treated as a timeout.
@@ -1181,8 +1177,8 @@ public partial class MainWindow : Window
         var count = ui.TilesPerRow;
         TilesPerRowBox.Text = count.ToString(CultureInfo.InvariantCulture);
         // These limits must match the range TilesPerRow accepts: 2 to 8 tiles per row.
-        TilesPerRowUpButton.IsEnabled = count < 8;
-        TilesPerRowDownButton.IsEnabled = count > 2;
+        TilesPerRowUpButton.IsEnabled = count < TilesPerRow.Max;
+        TilesPerRowDownButton.IsEnabled = count > TilesPerRow.Min;
     }
 
     private void CommitTilesPerRowText()
@@ -1523,7 +1519,7 @@ public partial class MainWindow : Window
 
     private void OnLogoutClicked(object sender, RoutedEventArgs e)
     {
-        if (AppDialog.Show(this, LogoutPrompt.Message(sessions.Count), "로그아웃",
+        if (AppDialog.Show(this, LogoutPrompt.Message(sessions.Count), LogoutPrompt.Title,
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
             LogoutRequested?.Invoke(this, EventArgs.Empty);
     }
@@ -1544,7 +1540,7 @@ public partial class MainWindow : Window
         // 사용자가 닫을 때만 종료를 확인한다 — OS 세션 종료나 앱 종료 중에는 묻지 않는다.
         if (!exitConfirmed && !sessionEnding && !Dispatcher.HasShutdownStarted)
         {
-            if (AppDialog.Show(this, ExitPrompt.Message(sessions.Count), "LandaRia Manager 종료",
+            if (AppDialog.Show(this, ExitPrompt.Message(sessions.Count), ExitPrompt.Title,
                     MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 e.Cancel = true;
