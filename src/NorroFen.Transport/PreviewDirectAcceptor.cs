@@ -261,7 +261,7 @@ public sealed class PreviewDirectAcceptor : IAsyncDisposable
             }
 
             var hello = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var handshake = await DirectSessionLink.EstablishAsync(
+            link = await DirectSessionLink.EstablishAsync(
                 stream,
                 _keyExchange,
                 _cipher,
@@ -274,7 +274,6 @@ public sealed class PreviewDirectAcceptor : IAsyncDisposable
                 },
                 budget.Token).ConfigureAwait(false);
 
-            link = handshake;
             // A link that closes before hello makes the wait end as false at once instead of
             // running out the budget.
             link.Closed += (_, _) => hello.TrySetResult(false);
