@@ -95,19 +95,19 @@ public sealed class PreviewDirectAcceptor : IAsyncDisposable
         _pending[ticket] = pending;
 
         var local = DirectEndpoints.GatherLocal(listener.Port, _addresses);
-        var publicIds = PublicEndpoints();
+        var publicEndpoints = PublicEndpoints();
         var extras = _extraEndpoints(listener.Port);
         // Public and extra candidates go first in their own array; Combine then merges them with
         // the LAN candidates gathered above.
-        var endpoints = new string[publicIds.Count + extras.Count];
-        var ei = 0;
+        var endpoints = new string[publicEndpoints.Count + extras.Count];
+        var index = 0;
 
-        foreach (var id in publicIds) endpoints[ei++] = id;
-        foreach (var ext in extras) endpoints[ei++] = ext;
-        var wan = DirectEndpoints.Combine(local, endpoints);
+        foreach (var endpoint in publicEndpoints) endpoints[index++] = endpoint;
+        foreach (var ext in extras) endpoints[index++] = ext;
+        var candidates = DirectEndpoints.Combine(local, endpoints);
 
         return new PreviewDirectTicket(
-            PreviewDirectSignal.SerializeOffer(nonce, ticketBytes, wan),
+            PreviewDirectSignal.SerializeOffer(nonce, ticketBytes, candidates),
             pending.Completion.Task,
             () =>
             {
