@@ -62,21 +62,21 @@ public static class ReflectorProtocol
 
         // The family byte maps to an address length: 4 gives 4 bytes, 6 gives 16 bytes, anything
         // else is rejected.
-        var family = data[HeaderLength] switch
+        var addressLength = data[HeaderLength] switch
         {
             4 => 4,
             6 => 16,
             _ => 0
         };
         // Address plus a 2-byte port must fit, e.g. IPv4 needs at least 13 + 1 + 4 + 2 = 20 bytes.
-        if (family == 0 || data.Length < HeaderLength + 1 + family + 2)
+        if (addressLength == 0 || data.Length < HeaderLength + 1 + addressLength + 2)
         {
             return false;
         }
 
         txid = data.Slice(4 + 1, TxIdLength).ToArray();
-        var address = new IPAddress(data.Slice(HeaderLength + 1, family));
-        var portOffset = HeaderLength + 1 + family;
+        var address = new IPAddress(data.Slice(HeaderLength + 1, addressLength));
+        var portOffset = HeaderLength + 1 + addressLength;
         // The port is big-endian: bytes 0x0D 0x97 give 3479.
         observed = new IPEndPoint(address, (data[portOffset] << 8) | data[portOffset + 1]);
         return true;
