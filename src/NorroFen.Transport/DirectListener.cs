@@ -13,14 +13,14 @@ public sealed class DirectListener : IDisposable
     private readonly Channel<Stream> _accepted = Channel.CreateUnbounded<Stream>();
     private readonly CancellationTokenSource _stop = new();
 
-    /// <param name="reusePort">
+    /// <param name="reuseAddress">
     /// 수신 소켓에 주소 재사용 옵션을 켤지. 기본은 끔.
     /// </param>
-    public DirectListener(bool reusePort = false)
+    public DirectListener(bool reuseAddress = false)
     {
         // Port 0 has the OS choose a free port; Port reports the one it picked.
         _listener = new TcpListener(IPAddress.Any, 0);
-        if (reusePort)
+        if (reuseAddress)
             _listener.Server.SetSocketOption(SocketOptionLevel.Socket,
                 SocketOptionName.ReuseAddress, true);
         _listener.Start();
