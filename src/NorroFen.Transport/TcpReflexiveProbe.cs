@@ -52,7 +52,7 @@ public static class TcpReflexiveProbe
 
             using var stream = new NetworkStream(socket, ownsSocket: false);
             // A random 8-byte txid lets the reply be matched to this request.
-            byte[] txid = System.Security.Cryptography.RandomNumberGenerator.GetBytes(8);
+            byte[] txid = System.Security.Cryptography.RandomNumberGenerator.GetBytes(ReflectorProtocol.TxIdLength);
 
             await stream.WriteAsync(ReflectorProtocol.BuildRequest(txid), budget.Token).ConfigureAwait(false);
 
