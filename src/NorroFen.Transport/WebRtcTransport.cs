@@ -3,7 +3,7 @@ using NorroFen.Core;
 namespace NorroFen.Transport;
 
 /// <summary>
-/// ITransport의 1차 구현(결정 #4). P0에서 WebRTC DataChannel로 구현한다.
+/// ITransport의 1차 구현(결정 #4). WebRTC DataChannel로 구현한다.
 /// 현재는 계약 시그니처만 제공한다.
 /// </summary>
 public sealed class WebRtcTransport : ITransport
