@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using NorroFen.Security;
-using NorroFen.Transport;
 
 namespace NorroFen.Transport;
 
