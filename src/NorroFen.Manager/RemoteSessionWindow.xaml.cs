@@ -34,22 +34,22 @@ public partial class RemoteSessionWindow : Window
     private const string RelayOnlyVariable = "EVDEBEX_MANAGER_RELAY_ONLY";
     private static readonly TimeSpan HeldKeyReleaseTimeout = TimeSpan.FromMilliseconds(500);
 
-    /// <summary>직접 연결 접속 예산(PLAN.md 24).</summary>
+    /// <summary>직접 연결 접속 예산.</summary>
     private static readonly TimeSpan DirectConnectTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan TcpReflexiveTimeout = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan TcpPunchTimeout = TimeSpan.FromSeconds(8);
-    /// <summary>UDP 펀칭 후보 수집(서버 반사) 한도(PLAN.md 24).</summary>
+    /// <summary>UDP 펀칭 후보 수집(서버 반사) 한도.</summary>
     private static readonly TimeSpan ReflexiveTimeout = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan PunchTimeout = TimeSpan.FromSeconds(5);
-    /// <summary>UDP 직접 보안 핸드셰이크 하드 상한(PLAN.md 24.5).</summary>
+    /// <summary>UDP 직접 보안 핸드셰이크 하드 상한.</summary>
     private static readonly TimeSpan PunchEstablishTimeout = TimeSpan.FromSeconds(5);
-    /// <summary>첫 화면이 올 때까지 스위치 신호를 다시 보내는 간격(PLAN.md 24.5).</summary>
+    /// <summary>첫 화면이 올 때까지 스위치 신호를 다시 보내는 간격.</summary>
     private static readonly TimeSpan SwitchRepeatInterval = TimeSpan.FromMilliseconds(100);
-    /// <summary>스위치 신호를 되풀이해 보내는 한도(PLAN.md 24.5).</summary>
+    /// <summary>스위치 신호를 되풀이해 보내는 한도.</summary>
     private static readonly TimeSpan SwitchConfirmWindow = TimeSpan.FromSeconds(2);
-    /// <summary>첫 영상 프레임을 기다리는 유예(PLAN.md 24.5).</summary>
+    /// <summary>첫 영상 프레임을 기다리는 유예.</summary>
     private static readonly TimeSpan PunchFirstScreenGrace = TimeSpan.FromSeconds(3);
-    /// <summary>직접 경로 살아 있음 판정(PLAN.md 24.2) — 펀칭의 첫 응답 판정은 <c>PunchFirstScreenGrace</c>.</summary>
+    /// <summary>직접 경로 살아 있음 판정 — 펀칭의 첫 응답 판정은 <c>PunchFirstScreenGrace</c>.</summary>
     private static readonly TimeSpan PunchStarvationTimeout = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan PunchStarvationCheckInterval = TimeSpan.FromMilliseconds(500);
     /// <summary>펀칭 경로를 버렸다고 서버 경유로 알릴 때의 전송 예산.</summary>
@@ -73,7 +73,7 @@ public partial class RemoteSessionWindow : Window
     private readonly IAeadCipher _cipher;
     /// <summary>네이티브 WH_KEYBOARD_LL 후크 — 창이 활성일 때만 설치.</summary>
     private LowLevelKeyboardHook? _keyboardHook;
-    /// <summary>PLAN.md 42 — 제어 시작 시 Agent 로컬 Caps Lock 상태를 한 번 맞춘다.</summary>
+    /// <summary>제어 시작 시 Agent 로컬 Caps Lock 상태를 한 번 맞춘다.</summary>
     private bool _lockStateSynced;
     private RemoteLink? _link;
     private DirectSessionLink? _directLink;
@@ -81,9 +81,9 @@ public partial class RemoteSessionWindow : Window
     private SessionUpgrade _upgrade;
     private readonly HashSet<int> _heldKeys = new();
     private readonly RemoteSessionOptions _options;
-    /// <summary>UDP 펀칭 반사 후보 수집(PLAN.md 24.5).</summary>
+    /// <summary>UDP 펀칭 반사 후보 수집.</summary>
     private readonly IReflexiveProbe _reflexiveProbe;
-    /// <summary>TCP 동시 연결 반사 후보 수집(PLAN.md 77).</summary>
+    /// <summary>TCP 동시 연결 반사 후보 수집.</summary>
     private readonly ITcpReflexiveProbe _tcpReflexiveProbe;
     /// <summary>UDP 펀칭 직접 경로 상태는 <c>_punchGate</c> 안에서 바꾼다.</summary>
     private readonly object _punchGate = new();
@@ -114,16 +114,16 @@ public partial class RemoteSessionWindow : Window
     private int _frameWidth;
     private int _frameHeight;
     private bool _closed;
-    /// <summary>H.264 수신 상태 — 영상 프레임의 해석 시작·실패 전환은 이 작업자가 맡는다(PLAN.md 114).</summary>
+    /// <summary>H.264 수신 상태 — 영상 프레임의 해석 시작·실패 전환은 이 작업자가 맡는다.</summary>
     private readonly VideoReceiverWorker _videoWorker;
     private readonly VideoPresenter _videoPresenter;
     /// <summary>상태줄 도구 설명 원본.</summary>
     private readonly string _statsToolTip;
     private bool _fallingBack;
     private int _switchCount;
-    /// <summary>진단 스위치 EVDEBEX_MANAGER_FORCE_VIDEO_FALLBACK=1 — 창 안에서 한 번(PLAN.md 121 단계0).</summary>
+    /// <summary>진단 스위치 EVDEBEX_MANAGER_FORCE_VIDEO_FALLBACK=1 — 창 안에서 한 번.</summary>
     private int _forcedFallbackDone;
-    // 배지 문구(PLAN.md 54단계 플랜9).
+    // 배지 문구.
     private const string ViewOnlyBandText = "관리자 지원 중 · 보기 전용";
     private const string ControlRestoredText = "조종이 돌아왔습니다";
     private readonly DispatcherTimer _viewOnlyBandTimer;
@@ -149,13 +149,13 @@ public partial class RemoteSessionWindow : Window
     private long _wifiLoggedTick;
     private const int UiStallMs = 300;
     private static readonly TimeSpan WifiLogInterval = TimeSpan.FromSeconds(60);
-    /// <summary>화질 판정 기록기(PLAN.md 102 단계 8).</summary>
+    /// <summary>화질 판정 기록기.</summary>
     private readonly Stopwatch _qualityClock = Stopwatch.StartNew();
     private readonly LinkQualityMeter _quality = new(0);
     private string? _qualityPath;
     private int _qualityGeneration;
     private long _qualityLoggedUs = -1;
-    /// <summary>화질 기록 주기(PLAN.md 102 단계 8) — 평소 줄은 이 주기로만 남고, 이상이 있는 창은 곧바로 남는다.</summary>
+    /// <summary>화질 기록 주기 — 평소 줄은 이 주기로만 남고, 이상이 있는 창은 곧바로 남는다.</summary>
     private static readonly TimeSpan QualityNormalLogInterval = TimeSpan.FromMinutes(1);
     private PendingFrame? _pendingFrame;
     private int _decoding;
@@ -228,7 +228,7 @@ public partial class RemoteSessionWindow : Window
                     _videoPresenter.Offer(
                         frame,
                         _videoWorker.ActiveStamp ?? int.MinValue);
-                    // 진단 스위치 — 첫 Video 그림이 보인 뒤, 창마다 한 번만(PLAN.md 121 단계1.3).
+                    // 진단 스위치 — 첫 Video 그림이 보인 뒤, 창마다 한 번만.
                     if (forceFallback && Interlocked.Exchange(ref _forcedFallbackDone, 1) == 0)
                         OnVideoFallback("강제(진단 스위치 EVDEBEX_MANAGER_FORCE_VIDEO_FALLBACK)");
                 },
@@ -255,7 +255,7 @@ public partial class RemoteSessionWindow : Window
             _clipNoteTimer.Stop();
             ClipNote.Text = string.Empty;
         };
-        // 관리자 지원 배지(PLAN.md 54단계 플랜9) — 진입하면 뜨고, 끝나면 색을 바꿔 띄웠다가 지운다.
+        // 관리자 지원 배지 — 진입하면 뜨고, 끝나면 색을 바꿔 띄웠다가 지운다.
         _viewOnlyBandTimer = new DispatcherTimer { Interval = ControlRestoredLifetime };
         _viewOnlyBandTimer.Tick += (_, _) =>
         {
@@ -271,7 +271,7 @@ public partial class RemoteSessionWindow : Window
         _viewportTimer.Start();
         Closed += (_, _) => _viewportTimer.Stop();
 
-        // 음성(PLAN.md 39): 연결은 제어권이 있는 창에서만 맺고, 장치는 전부 이벤트로 들어온다.
+        // 음성: 연결은 제어권이 있는 창에서만 맺고, 장치는 전부 이벤트로 들어온다.
         _audio = new RemoteAudio(
             payload => SendReliableAsync(ChannelType.Control, payload, CancellationToken.None),
             () => new OpusAudioSink(ManagerLog.Info),
@@ -281,7 +281,7 @@ public partial class RemoteSessionWindow : Window
         Closed += (_, _) => _audio.Dispose();
         UpdateAudioButton();
 
-        // 모니터 전환(PLAN.md 47): 제어 채널의 목록 프레임만 받는다.
+        // 모니터 전환: 제어 채널의 목록 프레임만 받는다.
         _displays = new RemoteDisplays(
             payload => SendReliableAsync(ChannelType.Control, payload, CancellationToken.None),
             ManagerLog.Info);
@@ -298,7 +298,7 @@ public partial class RemoteSessionWindow : Window
         // 창을 벗어나면 눌림 상태를 푼다 — 원격에서 키가 눌린 채 남지 않게.
         Activated += (_, _) =>
         {
-            _lockStateSynced = false; // PLAN.md 42 — 첫 입력과 함께 Caps Lock 상태를 맞춘다.
+            _lockStateSynced = false; // 첫 입력과 함께 Caps Lock 상태를 맞춘다.
             InstallKeyboardHook();
         };
         Deactivated += (_, _) =>
@@ -640,7 +640,7 @@ public partial class RemoteSessionWindow : Window
     {
         ManagerLog.Info($"[같이 보기] {Slot}번 관리자 지원 중 — 보기 전용");
         _heldKeys.Clear();
-        _lockStateSynced = false; // PLAN.md 42 — 조종이 돌아오면 Caps Lock 상태 맞춤부터 다시.
+        _lockStateSynced = false; // 조종이 돌아오면 Caps Lock 상태 맞춤부터 다시.
         CancelPaste();
         DropDirectLinks();
         FilesButton.IsEnabled = false;
@@ -1344,7 +1344,7 @@ public partial class RemoteSessionWindow : Window
         }
     }
 
-    /// <summary>조종 전환(PLAN.md 24): 서버 경유가 기본이고, 상대가 직접 연결 후보를 주면 TCP 직접 연결을 시도한다.</summary>
+    /// <summary>조종 전환: 서버 경유가 기본이고, 상대가 직접 연결 후보를 주면 TCP 직접 연결을 시도한다.</summary>
     private async Task<bool> TryEstablishDirectAsync(string nonceBase64, IReadOnlyList<string> endpoints)
     {
         byte[] nonce;
@@ -1533,7 +1533,7 @@ public partial class RemoteSessionWindow : Window
         }
     }
 
-    /// <summary>UDP 펀칭(PLAN.md 24.5): 후보를 모아 답하고, 구멍이 뚫리면 보안 연결을 세워 화면을 이 경로로 받는다.</summary>
+    /// <summary>UDP 펀칭: 후보를 모아 답하고, 구멍이 뚫리면 보안 연결을 세워 화면을 이 경로로 받는다.</summary>
     private async Task RunPunchAsync(PunchOfferMessage offer)
     {
         if (offer == null || offer.Nonce == null || offer.Endpoints == null || !CanStartPunch()) return;
