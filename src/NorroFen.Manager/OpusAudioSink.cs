@@ -20,7 +20,7 @@ public sealed class OpusAudioSink : IAudioSink
     /// Holds one decoded Opus result; the pushed span is frames * 2 samples, so it is read as two
     /// interleaved channels.
     /// </summary>
-    private readonly float[] _pcm = new float[1920];
+    private readonly float[] _pcm = new float[AudioFormat.FrameSamples * AudioFormat.Channels];
     private readonly Timer _summary;
     private readonly Action<string> _log;
 
@@ -65,7 +65,7 @@ public sealed class OpusAudioSink : IAudioSink
                 for (var i = 0; i < gap; i++)
                 {
                     var frames = _decoder.Conceal(_pcm);
-                    _buffer.Push(_pcm.AsSpan(0, frames * 2));
+                    _buffer.Push(_pcm.AsSpan(0, frames * AudioFormat.Channels));
                     _concealed++;
                 }
             }
@@ -88,7 +88,7 @@ public sealed class OpusAudioSink : IAudioSink
 
         if (decoded > 0)
         {
-            _buffer.Push(_pcm.AsSpan(0, decoded * 2));
+            _buffer.Push(_pcm.AsSpan(0, decoded * AudioFormat.Channels));
             Interlocked.Increment(ref _received);
         }
     }

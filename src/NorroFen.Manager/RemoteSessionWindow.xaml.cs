@@ -1930,7 +1930,7 @@ public partial class RemoteSessionWindow : Window
         var decision = KeyForwarding.Classify(e.Key, e.SystemKey, e.ImeProcessedKey);
         IReadOnlyList<string> files = Array.Empty<string>();
         var pasting = clip.IsPasting;
-        var hasFiles = !pasting && decision.VirtualKey == 0x56 && clip.TryGetPasteFiles(out files);
+        var hasFiles = !pasting && decision.VirtualKey == PasteKeyPolicy.VkV && clip.TryGetPasteFiles(out files);
         switch (PasteKeyPolicy.Decide(decision, Keyboard.Modifiers, _heldKeys, e.IsRepeat, pasting, hasFiles))
         {
             case PasteKeyPolicy.Verdict.Swallow:
@@ -2004,9 +2004,9 @@ public partial class RemoteSessionWindow : Window
         {
             foreach (var (vk, down) in chord)
             {
-                // 0xA2 is the left Ctrl virtual key; the chord tracks whether it pressed Ctrl, so
+                // VkLControl is the left Ctrl virtual key; the chord tracks whether it pressed Ctrl, so
                 // Ctrl can be released if the chord failed part way.
-                ctrlDownSent |= vk == 0xA2 && down;
+                ctrlDownSent |= vk == PasteKeyPolicy.VkLControl && down;
                 await SendActiveAsync(
                     ChannelType.Input,
                     new InputEvent(InputEventType.Key, 0, 0, vk, down ? 1 : 0).Serialize(),
@@ -2017,7 +2017,7 @@ public partial class RemoteSessionWindow : Window
         {
         }
         if (ctrlDownSent && PasteKeyPolicy.NeedsCtrlRelease(chord, _heldKeys))
-            Send(new InputEvent(InputEventType.Key, 0, 0, 0xA2, 0));
+            Send(new InputEvent(InputEventType.Key, 0, 0, PasteKeyPolicy.VkLControl, 0));
     }
 
     private void ShowClipNote(ClipNoticeKind kind, string text)

@@ -198,7 +198,7 @@ sealed class VideoReceiver : IDisposable
         // allows. Hardware takes 60.
         byte fps = decoder.Kind == VideoDecoderKind.Hardware ? (byte)60 : (byte)30;
         _log($"디코더: {KindText(decoder.Kind)}, VideoCaps maxFps {fps} 를 보낸다");
-        _sendControl(new VideoCaps(1, fps).Serialize());
+        _sendControl(new VideoCaps(VideoCaps.H264, fps).Serialize());
     }
 
     /// End: the host has switched to JPEG. Tear down; decode/queue nothing (§Streaming).
