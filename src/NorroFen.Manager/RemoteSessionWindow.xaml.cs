@@ -1806,7 +1806,7 @@ public partial class RemoteSessionWindow : Window
             _ = SendModeReportAsync(mode);
     }
 
-    internal static string BuildTitle(string displayName, RemoteSessionOptions o) => displayName + " — " + o.AppTitle;
+    internal static string BuildTitle(string text, RemoteSessionOptions options) => text + " — " + options.AppTitle;
 
     private async Task SendModeReportAsync(ConnectMode mode)
     {
@@ -2121,8 +2121,8 @@ public partial class RemoteSessionWindow : Window
                 ScreenImage.ActualHeight,
                 pos.X,
                 pos.Y,
-                out var fillX,
-                out var fillY)
+                out var nx,
+                out var ny)
             : ScreenPointMapper.TryNormalize(
                 _frameWidth,
                 _frameHeight,
@@ -2130,10 +2130,10 @@ public partial class RemoteSessionWindow : Window
                 ScreenImage.ActualHeight,
                 pos.X,
                 pos.Y,
-                out fillX,
-                out fillY);
+                out nx,
+                out ny);
         if (normalized)
-            Send(new InputEvent(InputEventType.MouseMove, fillX, fillY, 0, 0));
+            Send(new InputEvent(InputEventType.MouseMove, nx, ny, 0, 0));
     }
 
     private void OnScreenMouseDown(object sender, MouseButtonEventArgs e)
