@@ -81,17 +81,17 @@ public sealed class SessionUpgrade
         }
     }
 
-    private void Set(ConnectMode m)
+    private void Set(ConnectMode mode)
     {
         // Repeating Direct or Punch is swallowed, but Relay always reports again, so a failed
         // candidate attempt is announced even when already on Relay.
-        if (Mode == m && m != ConnectMode.Relay)
+        if (Mode == mode && mode != ConnectMode.Relay)
         {
             return;
         }
-        Mode = m;
+        Mode = mode;
         // The peer is told before local ModeChanged listeners run.
-        _report(m);
-        ModeChanged?.Invoke(m);
+        _report(mode);
+        ModeChanged?.Invoke(mode);
     }
 }

@@ -89,11 +89,11 @@ sealed class VideoPresenter
                 _bitmap = new WriteableBitmap(frame.Width, frame.Height,
                     96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
             }
-            var paintSw = Stopwatch.GetTimestamp();
+            var paintStart = Stopwatch.GetTimestamp();
             _bitmap.WritePixels(new Int32Rect(0, 0, frame.Width, frame.Height),
                 frame.Bgra, frame.Stride, 0);
             _stats?.RecordPresent(pending.OfferedAt,
-                Stopwatch.GetElapsedTime(paintSw), frame.Width, frame.Height);
+                Stopwatch.GetElapsedTime(paintStart), frame.Width, frame.Height);
             _show(_bitmap, frame.Width, frame.Height);
             Interlocked.Increment(ref _presented);
         }

@@ -286,7 +286,7 @@ sealed class VideoReceiver : IDisposable
         long now = _nowUs();
         if (minPts != long.MaxValue) CheckDelay(now, maxPts);
 
-        var decodeSw = Stopwatch.GetTimestamp();
+        var decodeStart = Stopwatch.GetTimestamp();
         // The span is measured only across frames that parsed. If none parsed, minPts stays
         // MaxValue and the difference is negative, so no flush happens.
         if (maxPts - minPts > QueueSpanLimitUs)
@@ -321,7 +321,7 @@ sealed class VideoReceiver : IDisposable
         // decode CPU cost per batch — see `VideoReceiveWindow.DecodeMaxCostUs` for why this
         // measures the CALL and not the arrival->decode queue wait (which is mostly the
         // manager's own socket/reader backlog, not hardware latency).
-        _stats?.RecordBatch(batch.Count, Stopwatch.GetElapsedTime(decodeSw));
+        _stats?.RecordBatch(batch.Count, Stopwatch.GetElapsedTime(decodeStart));
     }
 
     /// Called from the UI pump a few times a second: the retry/fallback decisions that do
@@ -465,7 +465,7 @@ sealed class VideoReceiver : IDisposable
     {
         // Without stats, the GC and CPU baselines are never sampled, so nothing here is measured.
         if (_stats is null) return;     // nothing collects the accounting — measuring is the cost
-        var w = _stats.Take();
+        var window = _stats.Take();
         var cpu = _cpu.Sample();
         int gc = GC.CollectionCount(0);
         var pause = GC.GetTotalPauseDuration();
@@ -474,8 +474,8 @@ sealed class VideoReceiver : IDisposable
         _gcPause = pause;
         // Baselines are refreshed before this return, so an idle window does not pile up GC counts
         // into the next logged one.
-        if (_received == 0 && w.Offered == 0) return;
-        bool stalling = busy || w.LooksBad || cpu.SystemPercent >= 90;
+        if (_received == 0 && window.Offered == 0) return;
+        bool stalling = busy || window.LooksBad || cpu.SystemPercent >= 90;
         if (!stalling && now - _normalLoggedUs < NormalLogIntervalUs) return;
         _normalLoggedUs = now;
         string decName = _decoder?.Kind switch
@@ -484,7 +484,7 @@ sealed class VideoReceiver : IDisposable
             VideoDecoderKind.Software => "소프트웨어",
             _ => "?",
         };
-        _log($"수신 단계{(stalling ? " 나쁨" : "")} — 받음 {_received}장·풂 {_decodedCount}장 · {w.Describe()} · {cpu.Describe()} · {gcText} · 열린 조종 창 {VideoReceiveStats.OpenSessions}개 · 디코더 {decName}");
+        _log($"수신 단계{(stalling ? " 나쁨" : "")} — 받음 {_received}장·풂 {_decodedCount}장 · {window.Describe()} · {cpu.Describe()} · {gcText} · 열린 조종 창 {VideoReceiveStats.OpenSessions}개 · 디코더 {decName}");
     }
 
     // ---- internals ---------------------------------------------------
@@ -594,11 +594,11 @@ sealed class VideoReceiver : IDisposable
     void Decode(VideoFrame frame, bool wantPicture)
     {
         DecodedFrame? picture;
-        var decodeSw = Stopwatch.GetTimestamp();
+        var decodeStart = Stopwatch.GetTimestamp();
         try
         {
             picture = _decoder!.Decode(frame.Nal, frame.PtsUs, frame.IsKeyFrame, wantPicture);
-            _stats?.RecordDecode(wantPicture, Stopwatch.GetElapsedTime(decodeSw));
+            _stats?.RecordDecode(wantPicture, Stopwatch.GetElapsedTime(decodeStart));
         }
         catch (VideoDecodeException ex) when (ex.Failure == VideoDecodeFailure.BadData)
         {
